@@ -1,0 +1,7 @@
+namespace MA2Workbench.Models;
+
+public enum UserPackageExportMode
+{
+    FullShow,
+    UserConfiguration
+}
