@@ -99,6 +99,7 @@ public sealed class CueCoreDocument
     public Guid ProjectId { get; set; }
     public int FormatVersion { get; set; } = 1;
     public DateTimeOffset UpdatedUtc { get; set; } = DateTimeOffset.UtcNow;
+    [System.Text.Json.Serialization.JsonObjectCreationHandling(System.Text.Json.Serialization.JsonObjectCreationHandling.Populate)]
     public Dictionary<string, CueCoreRecord> Cues { get; set; } = new(StringComparer.OrdinalIgnoreCase);
     public List<string> TombstoneOrder { get; set; } = [];
     /// <summary>未登记的根级顶层字段/属性，按序列化时原状写回、不过滤不重排（§30.4.3）。</summary>
