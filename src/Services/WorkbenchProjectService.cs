@@ -1,0 +1,51 @@
+using System.Text.Json;
+
+namespace MA2Workbench.Services;
+
+/// <summary>A project is a folder holding a project file named after the project; that file is its manifest.</summary>
+public static class WorkbenchProjectService
+{
+    public const string Extension = ".shownexa";
+
+    public sealed class Manifest
+    {
+        public string Name { get; set; } = "";
+        public Guid ProjectId { get; set; }
+    }
+
+    public static string GetProjectFilePath(string folder, string name) => Path.Combine(folder, name + Extension);
+
+    public static string ValidateProjectName(string name)
+    {
+        name = name?.Trim() ?? "";
+        if (name.Length == 0) throw new ArgumentException("请填写项目名称。");
+        if (name.Length > 100 || name.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0 || name.IndexOfAny(['\\', '/', ':', '*', '?', '"', '<', '>', '|']) >= 0
+            || name is "." or ".." || name.EndsWith('.'))
+            throw new ArgumentException("项目名称不能作为文件夹名称：不能包含 \\ / : * ? \" < > | 等字符，也不能以句点结尾。");
+        return name;
+    }
+
+    /// <summary>Creates the project folder and its manifest when missing; returns the full root.</summary>
+    public static string Ensure(string? root)
+    {
+        root = Path.GetFullPath(string.IsNullOrWhiteSpace(root)
+            ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "ShowNexa", "未命名项目")
+            : root).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+        Directory.CreateDirectory(root);
+        if (ReadManifest(root) is null)
+        {
+            var name = Path.GetFileName(root);
+            File.WriteAllText(GetProjectFilePath(root, name), JsonSerializer.Serialize(new Manifest { Name = name, ProjectId = Guid.NewGuid() }, new JsonSerializerOptions { WriteIndented = true }));
+        }
+        return root;
+    }
+
+    public static Manifest? ReadManifest(string root)
+    {
+        if (!Directory.Exists(root)) return null;
+        var file = Directory.EnumerateFiles(root, "*" + Extension, SearchOption.TopDirectoryOnly).Order(StringComparer.Ordinal).FirstOrDefault();
+        if (file is null) return null;
+        var manifest = JsonSerializer.Deserialize<Manifest>(File.ReadAllText(file));
+        return manifest is null || manifest.ProjectId == Guid.Empty ? throw new IOException("项目文件无效：" + file) : manifest;
+    }
+}
