@@ -33,6 +33,17 @@ public sealed class ScriptProjectStore
         return new ScriptProjectStore(file, document);
     }
 
+    public static void AdoptProjectId(string root, Guid projectId)
+    {
+        var file = Path.Combine(Path.GetFullPath(root), FolderName, FileName);
+        if (!File.Exists(file)) return;
+        ScriptProjectDocument document;
+        try { document = JsonSerializer.Deserialize<ScriptProjectDocument>(File.ReadAllText(file), JsonOptions) ?? throw new IOException("剧本文件为空。"); }
+        catch (JsonException ex) { throw new IOException("复制后的剧本文件损坏。", ex); }
+        document.ProjectId = projectId;
+        new ScriptProjectStore(file, document).SaveCore(document);
+    }
+
     public ScriptProjectDocument Snapshot() { lock (_gate) return Clone(_document); }
 
     public void Update(Action<ScriptProjectDocument> mutation)

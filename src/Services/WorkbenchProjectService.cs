@@ -1,3 +1,4 @@
+using System.IO.Compression;
 using System.Text.Json;
 
 namespace MA2Workbench.Services;
@@ -47,5 +48,36 @@ public static class WorkbenchProjectService
         if (file is null) return null;
         var manifest = JsonSerializer.Deserialize<Manifest>(File.ReadAllText(file));
         return manifest is null || manifest.ProjectId == Guid.Empty ? throw new IOException("项目文件无效：" + file) : manifest;
+    }
+
+    /// <summary>Copies the whole project to <paramref name="destination"/> as a new project (its own name and project id).</summary>
+    public static string SaveAs(string root, string destination, string name)
+    {
+        root = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+        destination = Path.GetFullPath(destination).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+        name = ValidateProjectName(name);
+        if (Directory.Exists(destination) && Directory.EnumerateFileSystemEntries(destination).Any()) throw new IOException("目标文件夹不是空的：" + destination);
+        if ((destination + Path.DirectorySeparatorChar).StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) throw new IOException("不能把项目另存到它自己的文件夹里。");
+        var manifest = ReadManifest(root);
+        foreach (var file in Directory.EnumerateFiles(root, "*", SearchOption.AllDirectories))
+        {
+            var relative = Path.GetRelativePath(root, file);
+            if (manifest is not null && Path.GetDirectoryName(relative) == "" && relative.EndsWith(Extension, StringComparison.OrdinalIgnoreCase)) continue;
+            var target = Path.Combine(destination, relative);
+            Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+            File.Copy(file, target);
+        }
+        var id = Guid.NewGuid();
+        File.WriteAllText(GetProjectFilePath(destination, name), JsonSerializer.Serialize(new Manifest { Name = name, ProjectId = id }, new JsonSerializerOptions { WriteIndented = true }));
+        CueCoreStore.AdoptProjectId(destination, id);
+        ScriptProjectStore.AdoptProjectId(destination, id);
+        return destination;
+    }
+
+    /// <summary>Packs the whole project folder into one zip archive.</summary>
+    public static void Pack(string root, string archive)
+    {
+        if (File.Exists(archive)) File.Delete(archive);
+        ZipFile.CreateFromDirectory(Path.GetFullPath(root), archive, CompressionLevel.Optimal, includeBaseDirectory: true);
     }
 }

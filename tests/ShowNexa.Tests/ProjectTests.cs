@@ -1,3 +1,5 @@
+using System.IO.Compression;
+using MA2Workbench.Models;
 using MA2Workbench.Services;
 
 namespace ShowNexa.Tests;
@@ -26,4 +28,52 @@ public class ProjectTests
     [InlineData("name.")]
     public void NamesThatCannotBeFoldersAreRefused(string name) =>
         Assert.Throws<ArgumentException>(() => WorkbenchProjectService.ValidateProjectName(name));
+
+    [Fact]
+    public void SaveAsKeepsTheContentUnderANewProjectId()
+    {
+        using var temp = new TempFolder();
+        var root = WorkbenchProjectService.Ensure(temp.PathOf("原"));
+        var id = WorkbenchProjectService.ReadManifest(root)!.ProjectId;
+        new CueCoreService(CueCoreStore.Open(root, id)).CreatePending("ABC", "1", "1", "Go");
+        ScriptProjectStore.Open(root, id).Update(d => d.Scripts.Add(new ScriptDocumentRecord { Name = "雷雨" }));
+        File.WriteAllText(Path.Combine(root, "network-devices.json"), "[]");
+
+        var copy = WorkbenchProjectService.SaveAs(root, temp.PathOf("副本"), "副本");
+        var manifest = WorkbenchProjectService.ReadManifest(copy)!;
+        Assert.Equal("副本", manifest.Name);
+        Assert.NotEqual(id, manifest.ProjectId);
+        Assert.Single(Directory.GetFiles(copy, "*" + WorkbenchProjectService.Extension));
+        Assert.Equal("Go", new CueCoreService(CueCoreStore.Open(copy, manifest.ProjectId)).Find("ABC")?.CueName);
+        Assert.Equal("雷雨", Assert.Single(ScriptProjectStore.Open(copy, manifest.ProjectId).Snapshot().Scripts).Name);
+        Assert.True(File.Exists(Path.Combine(copy, "network-devices.json")));
+        Assert.Equal(id, WorkbenchProjectService.ReadManifest(root)!.ProjectId);
+        Assert.Throws<IOException>(() => WorkbenchProjectService.SaveAs(root, Path.Combine(root, "inner"), "inner"));
+    }
+
+    [Fact]
+    public void PackHoldsEveryFile()
+    {
+        using var temp = new TempFolder();
+        var root = WorkbenchProjectService.Ensure(temp.PathOf("演出"));
+        Directory.CreateDirectory(Path.Combine(root, "Scripts", "Sources"));
+        File.WriteAllText(Path.Combine(root, "Scripts", "Sources", "a.docx"), "x");
+        var archive = temp.PathOf("演出.zip");
+        WorkbenchProjectService.Pack(root, archive);
+        using var zip = ZipFile.OpenRead(archive);
+        var expected = Directory.EnumerateFiles(root, "*", SearchOption.AllDirectories).Select(f => "演出/" + Path.GetRelativePath(root, f).Replace('\\', '/')).Order();
+        Assert.Equal(expected, zip.Entries.Select(x => x.FullName).Order());
+    }
+
+    [Fact]
+    public void SettingsAreKeptAndReadBack()
+    {
+        using var temp = new TempFolder();
+        var file = temp.PathOf("settings.json");
+        Assert.Equal(30000, ConnectionSettingsStore.Load(file).Port);
+        ConnectionSettingsStore.Save(new ConnectionSettings { Host = "127.0.0.1", Port = 30001, Username = "op", ProjectRoot = "/p", RecentProjectRoots = ["/p", "/q"], CuePromptFile = "/p/a.wbprompts.json" }, file);
+        var loaded = ConnectionSettingsStore.Load(file);
+        Assert.Equal(("127.0.0.1", 30001, "op", "/p", "/p/a.wbprompts.json"), (loaded.Host, loaded.Port, loaded.Username, loaded.ProjectRoot, loaded.CuePromptFile));
+        Assert.Equal(["/p", "/q"], loaded.RecentProjectRoots);
+    }
 }
