@@ -26,24 +26,32 @@ public sealed class AiVisualStore
         string act = "", actName = "", scene = "";
         string[] people = [];
         string? previous = null;
+        AiSceneContext? found = null; var cues = new List<string>();
         foreach (var cue in ordered)
         {
             var a = string.IsNullOrWhiteSpace(cue.Act) ? actName : cue.Act;
             var s = string.IsNullOrWhiteSpace(cue.Scene) ? scene : cue.Scene;
-            if (act.Length == 0 || a != actName || s != scene) { act = cue.Wbid; previous = null; }
-            actName = a; scene = s;
+            if (act.Length == 0 || a != actName || s != scene) { if (found != null) break; act = cue.Wbid; previous = null; cues = []; }
+            actName = a; scene = s; cues.Add(cue.Wbid);
             if (cue.CharacterNames.Count > 0) people = [.. cue.CharacterNames];
             else if (cue.Characters.Length > 0) people = cue.Characters.Split(['、', ',', '，'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
-            if (cue.Wbid == wbid) { var key = act; var label = string.Join("／", new[] { actName, scene }.Where(x => x.Length > 0)); return new(key, string.IsNullOrEmpty(label) ? "未分幕／未分场" : label, people, previous, cue.ScriptId, cue.Wbid); }
+            if (cue.Wbid == wbid) { var key = act; var label = string.Join("／", new[] { actName, scene }.Where(x => x.Length > 0)); found = new(key, string.IsNullOrEmpty(label) ? "未分幕／未分场" : label, people, previous, cue.ScriptId, cue.Wbid) { Cues = cues }; }
             previous = cue.Wbid;
         }
-        throw new InvalidOperationException("当前 Cue 已不在剧本中。");
+        return found ?? throw new InvalidOperationException("当前 Cue 已不在剧本中。");
     }
     public AiSceneVisual Scene(AiSceneContext context)
     {
         var scene = Document.Scenes.FirstOrDefault(x => x.Key == context.Key);
         if (scene == null) { scene = new() { Key = context.Key, Label = context.Label }; Document.Scenes.Add(scene); }
         return scene;
+    }
+    public string? SceneImage(AiSceneContext context) => Document.Scenes.FirstOrDefault(x => x.Key == context.Key)?.ImageRef is { Length: > 0 } image ? image : null;
+    public AiCharacterVisual Character(AiSceneContext context, string name)
+    {
+        var person = Document.Characters.FirstOrDefault(x => x.Name == name);
+        if (person == null) { person = new() { Name = name }; Document.Characters.Add(person); }
+        return person;
     }
     public void EnsurePeople(IEnumerable<string> names)
     {
