@@ -387,7 +387,8 @@ public sealed class ProductionWorkflowView : UserControl
             int index = ids.IndexOf(_selectedCue), target = index + delta;
             if (index < 0 || target < 0 || target >= ids.Count) return;
             (ids[index], ids[target]) = (ids[target], ids[index]);
-            _store!.Update(x => x.CueOrder = ids); Render();
+            _store!.Update(x => { var live = ids.ToHashSet(); int position = 0;
+                for (int i = 0; i < x.CueOrder.Count; i++) if (live.Contains(x.CueOrder[i])) x.CueOrder[i] = ids[position++]; }); Render();
         });
     private UIElement Professional(DesignDiscipline discipline)
     {
@@ -559,7 +560,7 @@ public sealed class ProductionWorkflowView : UserControl
                     SelectLegacyCue();
                     var manual = _vm!.ScriptAnalysis.SelectedCue!;
                     manual.ConsoleName = consoleName.Text;
-                    bool saved = await _vm.ScriptAnalysis.SaveCueFromRowAsync(manual, true);
+                    bool saved = await _vm.ScriptAnalysis.SaveCueRowAsync(manual, true);
                     _status.Text = _vm.ScriptAnalysis.Status;
                     if (saved) Render();
                 }

@@ -1,14 +1,13 @@
 using System.Text.Json;
 using System.Text.Encodings.Web;
-using System.Windows.Media.Imaging;
 using MA2Workbench.Models;
 namespace MA2Workbench.Services;
-public sealed class ProductionWorkflowStore
+public sealed partial class ProductionWorkflowStore
 {
     private static readonly Dictionary<string, ProductionWorkflowStore> Instances = new(StringComparer.OrdinalIgnoreCase);
     private static readonly JsonSerializerOptions Options = new(){WriteIndented=true,Encoder=JavaScriptEncoder.UnsafeRelaxedJsonEscaping,Converters={new System.Text.Json.Serialization.JsonStringEnumConverter()}};
     private readonly object _gate=new();private ProductionWorkflowDocument _document;
-    public static ProductionWorkflowStore Open(string root){var full=Path.GetFullPath(root);lock(Instances)return Instances.TryGetValue(full,out var s)?s:Instances[full]=new(full);}
+    public static ProductionWorkflowStore Open(string root){var full=Path.TrimEndingDirectorySeparator(Path.GetFullPath(root));lock(Instances)return Instances.TryGetValue(full,out var s)?s:Instances[full]=new(full);}
     public string Root{get;}public string FilePath{get;}public event Action? Changed;
     private ProductionWorkflowStore(string root){Root=root;FilePath=Path.Combine(root,"Scripts","Workflow","production.json");_document=File.Exists(FilePath)?JsonSerializer.Deserialize<ProductionWorkflowDocument>(File.ReadAllText(FilePath),Options)??throw new IOException("专业工作流文件为空，未覆盖。"):new();if(_document.FormatVersion!=1)throw new IOException("专业工作流格式版本不支持。");Validate(_document);}
     public ProductionWorkflowDocument Snapshot(){lock(_gate)return Clone(_document);}
@@ -81,18 +80,6 @@ public sealed class ProductionWorkflowStore
         return JsonSerializer.Serialize(new{workMetadata=work,discipline=discipline.ToString(),cue=cue.Wbid,cue.CueNumber,cue.Act,cue.Scene,cue.StoryTime,cue.Environment,cue.LocalName,cue.EventSummary,cue.ScriptText,cue.Notes,directorNotes=doc.DirectorNotes,characters=chars,
         scenery=discipline==DesignDiscipline.Scenery?null:new{scenery?.Name,scenery?.Space,scenery?.Description},
         costume=discipline==DesignDiscipline.Lighting?new{costume?.Name,costume?.Description}:null,priorOwn=own?.Description},Options);
-    }
-    public string[] References(string cueId,DesignDiscipline discipline,CueCoreService core)
-    {
-        var doc=Snapshot();var own=Effective(cueId,discipline,core);var costume=Effective(cueId,DesignDiscipline.Costume,core);var scenery=Effective(cueId,DesignDiscipline.Scenery,core);var refs=new List<string>();
-        if(discipline != DesignDiscipline.Scenery)foreach(var id in (discipline==DesignDiscipline.Costume?own:costume)?.CharacterIds??[])
-        {var c=doc.Characters.Single(x=>x.Id==id);if(c.PortraitRef.Length==0)throw new IOException("需要人物三视图："+c.Name);refs.Add(c.PortraitRef);}
-        if(discipline != DesignDiscipline.Scenery && scenery?.AdoptedImageRef is {Length:>0} scenePath)refs.Add(scenePath);
-        if(discipline==DesignDiscipline.Lighting&&costume?.AdoptedImageRef is {Length:>0} costumePath)refs.Add(costumePath);
-        if(own!=null){refs.AddRange(own.ReferenceRefs);if(own.AdoptedImageRef.Length>0)refs.Add(own.AdoptedImageRef);}
-        var paths=refs.Distinct().Select(new CueImageAssetStore(Root).FullPath).ToArray();if(paths.Any(x=>!File.Exists(x)))throw new IOException("参考图文件不存在，请补齐后重试。");
-        foreach(var path in paths){try{using var stream=File.OpenRead(path);var decoder=BitmapDecoder.Create(stream,BitmapCreateOptions.None,BitmapCacheOption.OnLoad);if(decoder.Frames.Count==0)throw new IOException();}catch(Exception ex){throw new IOException("参考图无法读取，请替换后重试："+Path.GetFileName(path),ex);}}
-        return paths;
     }
     public void SaveGenerated(string changeId,long revision,string imageRef,bool stale=false)
     {
