@@ -443,6 +443,7 @@ public sealed class CueMonitorViewModel : ObservableObject, IAsyncDisposable
 			OnPropertyChanged(nameof(CueCore)); OnPropertyChanged(nameof(DataRoot));
 			_syncEngine = new CueSyncEngine(_cueCore, _adapter, m => Ui(() => _log(m)));
 			var folder = Path.Combine(_dataRoot, "CuePromptFiles");
+			Directory.CreateDirectory(folder);
 			var latest = Directory.EnumerateFiles(folder, "*.wbprompts.json", SearchOption.TopDirectoryOnly)
 				.OrderByDescending(File.GetLastWriteTimeUtc).FirstOrDefault();
 			if (latest is null) { latest = Path.Combine(folder, "工程提示.wbprompts.json"); new CuePromptDocument().Save(latest); }
