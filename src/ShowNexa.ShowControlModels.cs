@@ -147,7 +147,7 @@ public sealed class ShowControlButtonModel : ObservableObject
     [JsonIgnore] public double ProgressPercent { get => _progressPercent; set => SetProperty(ref _progressPercent, Math.Clamp(value, 0, 100)); }
     [JsonIgnore] public double ElapsedSeconds { get => _elapsedSeconds; set { if (SetProperty(ref _elapsedSeconds, Math.Max(0, value))) OnPropertyChanged(nameof(ElapsedText)); } }
     [JsonIgnore] public double RemainingSeconds { get => _remainingSeconds; set { if (SetProperty(ref _remainingSeconds, Math.Max(0, value))) OnPropertyChanged(nameof(RemainingText)); } }
-    [JsonIgnore] public bool IsTiming => RunPhase != ShowControlRunPhase.Idle;
+    [JsonIgnore] public bool IsTiming => RunPhase != ShowControlRunPhase.None;
     [JsonIgnore] public double TimerFontSize => Math.Clamp(Height * .22, 14, 72);
     [JsonIgnore] public double TimerNameFontSize => Math.Clamp(Height * .17, 12, 54);
     [JsonIgnore] public string ElapsedText => "运行 " + FormatTime(ElapsedSeconds);
