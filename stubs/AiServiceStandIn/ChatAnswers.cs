@@ -12,7 +12,7 @@ public static class ChatAnswers
 {
     /// <summary>The prompts the stand-in can answer. Each answerer recognises its own prompt and returns the answer built
     /// from it, or null; the first answer wins. A new prompt gets its own answerer (its own file) added here.</summary>
-    private static readonly Func<ChatRequest, string?>[] Answerers = [DesignAnswer.Answer];
+    private static readonly Func<ChatRequest, string?>[] Answerers = [DesignAnswer.Answer, ProductionAnswer.Answer];
 
     public static string? Answer(ChatRequest request) => Answerers.Select(x => x(request)).FirstOrDefault(x => x != null);
 
