@@ -22,13 +22,13 @@ public sealed partial class ScriptAnalysisViewModel : ObservableObject
             await Task.Delay(650, timer.Token);
             _store?.Update(d =>
             {
-                var target = d.ScriptDocuments.FirstOrDefault(x => x.Id == scriptId)?.Paragraphs.FirstOrDefault(x => x.Id == paragraph.Id);
+                var target = d.Scripts.FirstOrDefault(x => x.Id == scriptId)?.Paragraphs.FirstOrDefault(x => x.Id == paragraph.Id);
                 if (target != null) target.Text = paragraph.Text;
             });
-            Application.Current?.Dispatcher.BeginInvoke(() => _toast("段落已保存"), DispatcherPriority.Background);
+            Application.Current?.Dispatcher.BeginInvoke(() => Status = "段落已保存", DispatcherPriority.Background);
         }
         catch (OperationCanceledException) { }
-        catch (Exception ex) { Application.Current?.Dispatcher.BeginInvoke(() => _errors($"{T("Error_Save_Failed")}：{ex.Message}")); }
+        catch (Exception ex) { Application.Current?.Dispatcher.BeginInvoke(() => ReportEditorError(ex.Message)); }
         finally { if (_paragraphSaveTimers.TryGetValue(paragraph.Id, out var current) && ReferenceEquals(current, timer)) { _paragraphSaveTimers.Remove(paragraph.Id); timer.Dispose(); } }
     }
 }

@@ -27,6 +27,7 @@ public sealed partial class ScriptAnalysisViewModel:ObservableObject
             // 否决原因：归档源文件名只能由入口决定；供应商和外部 payload 不能参与路径或覆盖导入身份。
             script.SourceFileName = Path.GetFileName(path);
             script.ProjectSourcePath = $"Scripts/Sources/{script.Id}{Path.GetExtension(path).ToLowerInvariant()}";
+            Directory.CreateDirectory(Path.Combine(root,"Scripts","Sources"));
             File.WriteAllBytes(Path.Combine(root,script.ProjectSourcePath.Replace('/',Path.DirectorySeparatorChar)),payload.SourceBytes);
             core.AddEventImport(bundle.Cues);
             try

@@ -102,7 +102,7 @@ public sealed partial class ScriptAnalysisViewModel : ObservableObject
             },
             value => value is ScriptParagraphRecord && SelectedScript != null && !IsBusy);
         SaveCueCommand = new AsyncRelayCommand(_ => SaveCueAsync(), _ => SelectedCue != null && !IsBusy);
-        DeleteCueCommand = new AsyncRelayCommand(_ => DeleteCueAsync(), _ => SelectedCue != null && !IsBusy);
+        DeleteCueCommand = new AsyncRelayCommand(_ => DeleteSelectedCueAsync(), _ => SelectedCue != null && !IsBusy);
         DuplicateCueCommand = new AsyncRelayCommand(_ => DuplicateCueAsync(), _ => SelectedCue != null && SelectedParagraph != null && !IsBusy);
         LinkCueCommand = new RelayCommand(_ => LinkSelectedCue(), _ => SelectedCue != null && SelectedParagraph != null && !IsBusy);
         RefreshCommand = new RelayCommand(_ => RefreshAll());

@@ -1,7 +1,6 @@
 using System.Globalization;
 using System.Runtime.CompilerServices;
 using MA2Workbench.Core;
-using MA2Workbench.Dialogs;
 using MA2Workbench.Models;
 using MA2Workbench.Services;
 
@@ -121,13 +120,14 @@ public sealed partial class ScriptAnalysisViewModel : ObservableObject
         OnPropertyChanged(nameof(SyncSummary));
     }
 
+    private static decimal NumberOf(CueCoreRecord cue) => decimal.TryParse(cue.CueNumber, NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out var number) ? number : 0;
+
     private string SuggestCueNumber()
     {
         var sequence = SelectedScript?.SequenceNumber ?? SequenceNumber;
         var existing = _cueMonitor.CueCore?.All(false)
-            .Where(x => CueOrderSequences.SameSequence(x.LocalId, sequence)).ToArray()
+            .Where(x => CueOrderSequences.SameSequence(x.SequenceNumber, sequence)).ToArray()
             ?? Array.Empty<CueCoreRecord>();
-        static decimal NumberOf(CueCoreRecord cue) => decimal.TryParse(cue.CueNumber, NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out var number) ? number : 0;
         if (existing.Length == 0) return "1";
         if (SelectedScript == null || SelectedParagraph == null || _store == null)
             return (existing.Select(NumberOf).DefaultIfEmpty(0).Max() + 1).ToString("0.###", CultureInfo.InvariantCulture);
@@ -180,9 +180,8 @@ public sealed partial class ScriptAnalysisViewModel : ObservableObject
         var dispatcher = System.Windows.Application.Current?.Dispatcher;
         dispatcher?.BeginInvoke(new Action(() =>
         {
-            SelectedCue = Lines.LastOrDefault(x => x.Record?.Wbid.Equals(wbid, StringComparison.OrdinalIgnoreCase) == true) ?? SelectedCue;
             RefreshSelectedMedia();
-            Refresh();
+            MirrorCueMonitor();
         }));
     }
 

@@ -559,7 +559,7 @@ public sealed class ProductionWorkflowView : UserControl
                     SelectLegacyCue();
                     var manual = _vm!.ScriptAnalysis.SelectedCue!;
                     manual.ConsoleName = consoleName.Text;
-                    bool saved = await _vm.ScriptAnalysis.SaveCueFromRowAsync(manual, true);
+                    bool saved = await _vm.ScriptAnalysis.SaveCueRowAsync(manual, true);
                     _status.Text = _vm.ScriptAnalysis.Status;
                     if (saved) Render();
                 }

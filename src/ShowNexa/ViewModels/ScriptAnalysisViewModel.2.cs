@@ -10,7 +10,7 @@ public sealed partial class ScriptAnalysisViewModel : ObservableObject
 {
     private async Task PublishSelectedScriptAsync()
     {
-        if (_store is null || SelectedScript is not { WorkflowStage: ScriptWorkflowStage.Preperation } script || _cueMonitor.CueCore is null) return;
+        if (_store is null || SelectedScript is not { WorkflowStage: ScriptWorkflowStage.Design } script || _cueMonitor.CueCore is null) return;
         if (!_canWriteConsole()) { NotifyConsoleConnectionRequired("发布到控台"); return; }
         SavePendingEditsRequested?.Invoke();
         var cues = _cueMonitor.CueCore.All(false).Where(x => x.LifecycleStatus != CueLifecycleStatus.DELETED_PENDING).OrderBy(NumberOf).ToArray();
@@ -73,7 +73,7 @@ public sealed partial class ScriptAnalysisViewModel : ObservableObject
         if (_store is null || SelectedScript is null) return;
         if (_paragraphSaveTimers.Remove(paragraph.Id, out var oldTimer)) { oldTimer.Cancel(); oldTimer.Dispose(); }
         var timer = new CancellationTokenSource(); _paragraphSaveTimers[paragraph.Id] = timer;
-        _ = SaveParagraphAfterDelayAsync(SelectedScript.Id, paragraph, timer);
+        _ = PersistParagraphSoonAsync(SelectedScript.Id, paragraph, timer);
     }
     public void InsertParagraphAfter(ScriptParagraphRecord paragraph, ScriptParagraphKind kind)
     {

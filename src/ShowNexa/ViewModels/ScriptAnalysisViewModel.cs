@@ -146,7 +146,7 @@ public sealed partial class ScriptAnalysisViewModel : Core.ObservableObject
             _lastDeletedScript = null;
             var document = _store.Snapshot();
             if (document.Scripts.Any(x => !x.WorkflowStage.HasValue))
-                _store.Update(AssignMissingWorkflowStages);
+                _store.Update(MigrateLegacyWorkflowStages);
             document = _store.Snapshot();
             foreach (var script in document.Scripts.Where(x => x.WorkflowStage == ScriptWorkflowStage.Design))
                 _cueMonitor.CueCore?.UnbindDesignScriptCues(script.Id, true);
@@ -213,7 +213,7 @@ public sealed partial class ScriptAnalysisViewModel : Core.ObservableObject
             }
             var setup = ShowScriptSetup(Path.GetFileNameWithoutExtension(dialog.FileName));
             if (setup is not { } selected) { Status = "已取消导入剧本。"; return; }
-            if (!await ImportScriptFileAsync(dialog.FileName, selected.Name))
+            if (!await ImportScriptFileAsync(dialog.FileName, selected.name))
                 ThemedMessageBox.Show(ImportOwner, Status, "导入剧本失败", icon: MessageBoxImage.Error);
         }
         catch (Exception ex) { Status = "导入失败：" + ex.Message; ThemedMessageBox.Show(ImportOwner, Status, "导入剧本失败", icon: MessageBoxImage.Error); }
@@ -309,10 +309,14 @@ public sealed partial class ScriptAnalysisViewModel : Core.ObservableObject
             var source = AiDesignService.Source(script, Cues.Select(x => x.Record).ToArray());
             var signature = BuildVisualSignature();
             var key = "visual:" + root;
-            AiBackgroundWindows.Open(key, () => new VisualDesignWorkbenchWindow(_cueMonitor.CueCore!, root, script, source, signature, BuildVisualSignature) { SourceSelectionText = selection });
+            AiBackgroundWindows.Open(key, () => new AiDesignWorkbench(root, script.Id, script.Name, source, selection, SelectedCue?.Record.Wbid ?? "", script.Metadata)
+            { SourceStillCurrent = () => BuildVisualSignature() == signature, TargetStillExists = () => Scripts.Any(x => x.Id == script.Id) });
         }
         catch (Exception ex) { Status = "设计工作台：" + ex.Message; ThemedMessageBox.Show(ImportOwner, Status, "舞美与人物服化", icon: MessageBoxImage.Information); }
     }
+
+    /// <summary>What the design workbench was opened on: project, script and its cues.</summary>
+    private string BuildVisualSignature() => string.Join("|", new[] { _projectRoot, SelectedScript?.Id ?? "" }.Concat(Cues.Select(x => x.Record.Wbid)));
 
     private Task AnalyzeScriptAsync()
     {
@@ -322,7 +326,12 @@ public sealed partial class ScriptAnalysisViewModel : Core.ObservableObject
         var root = _projectRoot;
         var script = SelectedScript;
         var key = "analysis:" + root + ":" + script.Id;
-        AiBackgroundWindows.Open(key, () => new ScriptAnalysisSpectrumWindow(_cueMonitor.CueCore!, root, script, ScriptAnalysisService.BuildSource(script)));
+        AiBackgroundWindows.Open(key, () =>
+        {
+            var dialog = new AiScriptAnalysisDialog(script.Name, ScriptAnalysisService.BuildSource(script), payload => Scripts.Any(x => x.SourceHash == payload.Hash || x.Name == payload.Title), script.Metadata);
+            dialog.ImportRequested = () => root == _projectRoot && dialog.Payload is { } payload ? ImportEventScriptAsync(script.Name + ".snscript", payload) : Task.FromResult(false);
+            return dialog;
+        });
         return Task.CompletedTask;
     }
 
@@ -338,7 +347,29 @@ public sealed partial class ScriptAnalysisViewModel : Core.ObservableObject
             var cue = SelectedCue.Record;
             var target = cue.Wbid;
             var originalMedia = System.Text.Json.JsonSerializer.Serialize(cue);
-            AiBackgroundWindows.Open("visual:" + root, () => new CueImageGenerationWindow(core, root, target, cue, originalMedia));
+            AiBackgroundWindows.Open("visual:" + root, () =>
+            {
+                var ordered = core.All(false).Where(x => x.ScriptId == cue.ScriptId).OrderBy(NumberOf).ToArray();
+                var store = new AiVisualStore(root);
+                var context = AiVisualStore.Resolve(ordered, target);
+                var visual = store.Document.Cues.FirstOrDefault(x => x.Wbid == target) ?? new AiCueVisual { Wbid = target, SceneKey = context.Key };
+                var dialog = new AiVisualDialog(cue, ordered, store, context, visual);
+                dialog.ApplyRequested = () =>
+                {
+                    // The picture replaces the cue's media only while the cue is as it was when the window opened.
+                    var current = core.Find(target);
+                    if (root != _projectRoot || current is null || dialog.SelectedBitmap is null || System.Text.Json.JsonSerializer.Serialize(current) != originalMedia) return false;
+                    var reference = new CueImageAssetStore(root).AddBitmap(dialog.SelectedBitmap);
+                    core.ReplaceSingleCueMedia(target, reference);
+                    visual.ImageRef = reference; visual.SceneKey = context.Key;
+                    if (!store.Document.Cues.Contains(visual)) store.Document.Cues.Add(visual);
+                    store.Save();
+                    if (SelectedCue?.Record.Wbid == target) RefreshSelectedMedia(reference);
+                    Status = $"AI效果图已用于 Cue {current.CueNumber}；原图片已移入回收区。";
+                    return true;
+                };
+                return dialog;
+            });
         }
         catch (Exception ex) { Status = "AI效果图：" + ex.Message; }
     }
