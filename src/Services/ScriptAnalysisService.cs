@@ -4,19 +4,9 @@ namespace MA2Workbench.Services;
 
 public static class ScriptAnalysisService
 {
-    /// <summary>The script's plain text for the AI analysis: paragraphs in order, each section title that is not
-    /// already its first paragraph's text on its own line before it.</summary>
-    public static string BuildSource(ScriptDocumentRecord script)
-    {
-        var lines = new List<string>();
-        foreach (var paragraph in script.Paragraphs.OrderBy(x => x.Order))
-        {
-            var title = script.Sections.FirstOrDefault(x => x.ParagraphId == paragraph.Id)?.DisplayTitle ?? "";
-            if (title.Length > 0 && title != paragraph.Text.Trim()) lines.Add(title);
-            if (!string.IsNullOrWhiteSpace(paragraph.Text)) lines.Add(paragraph.Text.TrimEnd());
-        }
-        return string.Join("\n", lines);
-    }
+    /// <summary>The script's plain text for the AI analysis: its paragraphs in order, one a line, blank ones left out.</summary>
+    public static string BuildSource(ScriptDocumentRecord script) =>
+        string.Join("\n", script.Paragraphs.OrderBy(x => x.Order).Select(x => x.Text.TrimEnd()).Where(x => x.Trim().Length > 0));
 }
 
 public static class CueOrderSequences

@@ -6,13 +6,17 @@ using System.Text.Json.Nodes;
 namespace AiServiceStandIn;
 
 /// <summary>A chat request as the stand-in reads it: the model, and the system and the user messages, each joined.</summary>
-public sealed record ChatRequest(string Model, string System, string User);
+public sealed record ChatRequest(string Model, string System, string User)
+{
+    /// <summary>The user messages one by one, in order.</summary>
+    public IReadOnlyList<string> UserMessages { get; init; } = [User];
+}
 
 public static class ChatAnswers
 {
     /// <summary>The prompts the stand-in can answer. Each answerer recognises its own prompt and returns the answer built
     /// from it, or null; the first answer wins. A new prompt gets its own answerer (its own file) added here.</summary>
-    private static readonly Func<ChatRequest, string?>[] Answerers = [DesignAnswer.Answer];
+    private static readonly Func<ChatRequest, string?>[] Answerers = [DesignAnswer.Answer, ScriptAnswer.Answer];
 
     public static string? Answer(ChatRequest request) => Answerers.Select(x => x(request)).FirstOrDefault(x => x != null);
 

@@ -43,7 +43,8 @@ public sealed class StandIn : IAsyncDisposable
         {
             var body = await JsonNode.ParseAsync(context.Request.Body);
             var messages = body?["messages"]?.AsArray().Select(x => (Role: (string?)x?["role"], Content: (string?)x?["content"] ?? "")).ToArray() ?? [];
-            var request = new ChatRequest((string?)body?["model"] ?? "", string.Join("\n", messages.Where(x => x.Role == "system").Select(x => x.Content)), string.Join("\n", messages.Where(x => x.Role == "user").Select(x => x.Content)));
+            var request = new ChatRequest((string?)body?["model"] ?? "", string.Join("\n", messages.Where(x => x.Role == "system").Select(x => x.Content)), string.Join("\n", messages.Where(x => x.Role == "user").Select(x => x.Content)))
+            { UserMessages = messages.Where(x => x.Role == "user").Select(x => x.Content).ToArray() };
             var answer = ChatAnswers.Answer(request);
             if (answer == null) return Error("The stand-in has no answer for this prompt (see stubs/AiServiceStandIn/ChatAnswers.cs).", 400);
             var finish = answer.Length > maxAnswer ? "length" : "stop";
