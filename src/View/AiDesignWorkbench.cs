@@ -23,116 +23,41 @@ public sealed partial class AiDesignWorkbench : Window
             System.Windows.Data.Binding.DoNothing;
     }
 
-    /// <summary>Builds editable actor rows and three-view previews.</summary>
-    private void BuildActorTab()
+    private Grid _actorDetail = new();
+
+    /// <summary>Shows one actor's three-view preview and its actions (the detail pane of ActorPage).</summary>
+    private void Show(AiDesignPortrait person)
     {
-        System.Windows.Controls.TabItem tab = new() { Header = "角色与演员" };
-        _tabs.Items.Add(tab);
-        DockPanel dock = new() { Margin = new System.Windows.Thickness(12) };
-        tab.Content = dock;
-
-        WrapPanel controls = new() { Margin = new System.Windows.Thickness(0, 0, 0, 8) };
-        DockPanel.SetDock(controls, System.Windows.Controls.Dock.Top);
-        ComboBox parallel = new() { Width = 82, VerticalContentAlignment = System.Windows.VerticalAlignment.Center };
-        parallel.Items.Add("单张1张"); parallel.Items.Add("并行2张"); parallel.Items.Add("并行3张"); parallel.Items.Add("并行4张");
-        parallel.SelectedIndex = Math.Clamp(_portraitConcurrency, 1, 4) - 1;
-        parallel.SelectionChanged += (_, _) => _portraitConcurrency = parallel.SelectedIndex + 1;
-        DataGrid? table = null;
-        Button batchGenerateButton = AiDialogUi.PrimaryButton("批量生成三视图", async (_, _) => await GenerateMissing(true));
-        batchGenerateButton.IsEnabled = _request == null;
-        System.Windows.Controls.TextBlock parallelLabel = AiDialogUi.Label("并行生成数量");
-        parallelLabel.VerticalAlignment = System.Windows.VerticalAlignment.Center; parallelLabel.Margin = new System.Windows.Thickness(0, 0, 6, 0);
-        Button pauseBatchButton = AiDialogUi.Button("暂停批量生成", (_, _) => PauseBatch(), "SecondaryButton");
-        pauseBatchButton.Visibility = _batchActive ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
-        Button importButton = AiDialogUi.Button("从服化Cue添加", (_, _) => Guard(() => AddActor()));
-        controls.Children.Add(importButton);
-        controls.Children.Add(batchGenerateButton);
-        controls.Children.Add(parallelLabel);
-        controls.Children.Add(parallel);
-        controls.Children.Add(pauseBatchButton);
-        dock.Children.Add(controls);
-
-        Grid editor = new();
-        editor.ColumnDefinitions.Add(new ColumnDefinition { Width = new System.Windows.GridLength(520) });
-        editor.ColumnDefinitions.Add(new ColumnDefinition { Width = new System.Windows.GridLength(10) });
-        editor.ColumnDefinitions.Add(new ColumnDefinition { Width = new System.Windows.GridLength(1, System.Windows.GridUnitType.Star) });
-        dock.Children.Add(editor);
-
-        table = DataGridUi.Create<AiDesignPortrait>(_actorRows, item => item.Name, new[]
+        Grid detail = _actorDetail;
+        void CommitLookEdits() { foreach (Action edit in _tableEdits) edit(); }
+        detail.Children.Clear();
+        _selectedActorRole = person.Name;
+        DockPanel panel = new(); detail.Children.Add(panel);
+        TextBlock title = AiDialogUi.Label($"{person.Name} · 正面／侧面／背面多视图");
+        DockPanel.SetDock(title, System.Windows.Controls.Dock.Top);
+        title.FontSize = 15; title.FontWeight = System.Windows.FontWeights.SemiBold;
+        panel.Children.Add(title);
+        WrapPanel topActions = new() { IsEnabled = _request == null };
+        DockPanel.SetDock(topActions, System.Windows.Controls.Dock.Bottom);
+        panel.Children.Add(topActions);
+        topActions.Children.Add(AiDialogUi.Button("编辑／AI生成多视图", (_, _) => Guard(() => { CommitLookEdits(); Save(); EditPortrait(person); }), "SecondaryButton"));
+        topActions.Children.Add(AiDialogUi.Button("选择多视图文件", (_, _) => Guard(() => { CommitLookEdits(); Pick(value => person.ImageRef = value); Refresh(); }), "SecondaryButton"));
+        topActions.Children.Add(AiDialogUi.Button("粘贴多视图", (_, _) => Guard(() =>
         {
-            DataGridUi.Text("角色（名字）", value => value.Name, (value, text) => value.Name = text, width: 92),
-            DataGridUi.Text("角色属性", value => value.Role, (value, text) => value.Role = text, width: 72),
-            DataGridUi.Text("文字描述", value => value.FixedTraits, (value, text) => value.FixedTraits = text, width: 160)
-        }, selection: System.Windows.Controls.DataGridSelectionMode.Single);
-        table.BeginningEdit += (_, _) => Dispatcher.BeginInvoke(PreserveSelectedActor);
-        table.CellEditEnding += (_, _) => Dispatcher.BeginInvoke(() =>
+            CommitLookEdits();
+            BitmapSource image = Clipboard.GetImage() ?? throw new IOException("剪贴板没有图片。");
+            person.ImageRef = new CueImageAssetStore(_store.Root).AddBitmap(image);
+            Save(); Refresh();
+        }), "SecondaryButton"));
+        topActions.Children.Add(AiDialogUi.Button("保存演员资料", (_, _) => Guard(() => { CommitLookEdits(); Save(); }), "SecondaryButton"));
+        BitmapSource? image = Image(person.ImageRef);
+        panel.Children.Add(new Border
         {
-            if (!_closed) { CommitLookEdits(); Save(); }
+            Background = ThemePalette.Brush("PreviewBrush"), CornerRadius = new System.Windows.CornerRadius(4),
+            Margin = new System.Windows.Thickness(0, 8, 8, 8),
+            Child = image is null ? AiDialogUi.EmptyState("尚未设置人物三视图", "上传演员的正面、侧面、背面参考，或填写固定外貌后生成三视图。后续效果图会沿用这份人物参考。") :
+                new Image { Source = image, Stretch = System.Windows.Media.Stretch.Uniform, Margin = new System.Windows.Thickness(12) }
         });
-        System.Windows.Controls.Grid detail = new();
-        void CommitLookEdits()
-        {
-            table.CommitEdit(DataGridEditingUnit.Cell, true);
-            table.CommitEdit(DataGridEditingUnit.Row, true);
-        }
-
-        void ShowSelectedActor()
-        {
-            detail.Children.Clear();
-            if (table.SelectedItem is not AiDesignPortrait person) return;
-            _selectedActorRole = person.Name;
-            DockPanel panel = new(); detail.Children.Add(panel);
-            TextBlock title = AiDialogUi.Label($"{person.Name} · 正面／侧面／背面多视图");
-            DockPanel.SetDock(title, System.Windows.Controls.Dock.Top);
-            title.FontSize = 15; title.FontWeight = System.Windows.FontWeights.SemiBold;
-            panel.Children.Add(title);
-            WrapPanel topActions = new() { IsEnabled = _request == null };
-            DockPanel.SetDock(topActions, System.Windows.Controls.Dock.Bottom);
-            panel.Children.Add(topActions);
-            topActions.Children.Add(AiDialogUi.Button("编辑／AI生成多视图", (_, _) => Guard(() => { CommitLookEdits(); Save(); EditPortrait(person); }), "SecondaryButton"));
-            topActions.Children.Add(AiDialogUi.Button("选择多视图文件", (_, _) => Guard(() => { CommitLookEdits(); Pick(value => person.ImageRef = value); Refresh(); }), "SecondaryButton"));
-            topActions.Children.Add(AiDialogUi.Button("粘贴多视图", (_, _) => Guard(() =>
-            {
-                CommitLookEdits();
-                BitmapSource image = Clipboard.GetImage() ?? throw new IOException("剪贴板没有图片。");
-                person.ImageRef = new CueImageAssetStore(_store.Root).AddBitmap(image);
-                Save(); Refresh();
-            }), "SecondaryButton"));
-            topActions.Children.Add(AiDialogUi.Button("保存演员资料", (_, _) => Guard(() => { CommitLookEdits(); Save(); }), "SecondaryButton"));
-            BitmapSource? image = Image(person.ImageRef);
-            panel.Children.Add(new Border
-            {
-                Background = ThemePalette.Brush("PreviewBrush"), CornerRadius = new System.Windows.CornerRadius(4),
-                Margin = new System.Windows.Thickness(0, 8, 8, 8),
-                Child = image is null ? AiDialogUi.EmptyState("尚未设置人物三视图", "上传演员的正面、侧面、背面参考，或填写固定外貌后生成三视图。后续效果图会沿用这份人物参考。") :
-                    new Image { Source = image, Stretch = System.Windows.Media.Stretch.Uniform, Margin = new System.Windows.Thickness(12) }
-            });
-        }
-        table.SelectionChanged += (_, _) => ShowSelectedActor();
-        table.LoadingRow += (_, e) =>
-        {
-            ContextMenu menu = new();
-            MenuItem delete = new()
-            {
-                Header = "删除角色与演员", IsEnabled = _request == null,
-                ToolTip = "删除此人物记录；剧本原文、服化Cue与已有图片文件保留。"
-            };
-            delete.Click += (_, _) => Guard(() => { CommitLookEdits(); if (e.Row.Item is AiDesignPortrait actor) DeleteActor(actor); });
-            menu.Items.Add(delete);
-            e.Row.ContextMenu = menu;
-        };
-        table.AddHandler(System.Windows.Controls.Control.PreviewMouseRightButtonDownEvent,
-            new System.Windows.Input.MouseButtonEventHandler((_, e) =>
-            {
-                if (e.OriginalSource is System.Windows.DependencyObject source &&
-                    ItemsControl.ContainerFromElement(table, source) is DataGridRow row)
-                    table.SelectedItem = row.Item;
-            }), true);
-        editor.Children.Add(table);
-        System.Windows.Controls.GridSplitter splitter = new() { Width = 8, ResizeBehavior = System.Windows.Controls.GridResizeBehavior.PreviousAndNext };
-        Grid.SetColumn(splitter, 1); editor.Children.Add(splitter);
-        Grid.SetColumn(detail, 2); editor.Children.Add(detail);
-        table.SelectedItem = _actorRows.FirstOrDefault(x => x.Name == _selectedActorRole);
     }
 
     /// <summary>Starts idempotent generation for only missing rows.</summary>
@@ -156,7 +81,7 @@ public sealed partial class AiDesignWorkbench : Window
         {
             if (_closed) { return; }
             if (TargetStillExists?.Invoke() == false) { throw new IOException("原剧本已删除，停止保存新的结果。"); }
-            BitmapSource image = await Generate(AiDesignService.PortraitPrompt(person), AiDesignService.PortraitReferences(person, _env), token);
+            BitmapSource image = await Generate(AiDesignService.MultiViewPrompt(person), [], token);
             person.ImageRef = assets.AddBitmap(image);
             _store.Save();
             done++;

@@ -37,63 +37,7 @@ public sealed partial class AiDesignWorkbench : Window
 
     private Task GenerateMissingReady(bool actorsOnly)
     {
-        return Run(async ct =>
-        {
-            var batch = MissingImageBatch(actorsOnly);
-            var people = batch.People.Length, designs = batch.Designs.Length;
-            var skipped = batch.Skipped;
-            if (people == 0 && designs == 0)
-                throw new IOException(
-                    "当前“" + (actorsOnly ? "角色与道具" : "全部") + "范围”内未发现可生成的缺失项。\n" +
-                    "• 已有三视图、舞美或服化设计图的条目不会被覆盖。\n" +
-                    "• 如果确认应该生成但尚未出现在左侧列表，请先点击“整理场次/重新拆分服化Cue”刷新结构。\n" +
-                    "• 缺少三视图且有固定外貌文本的人物也会计入。\n" +
-                    (skipped.Length == 0
-                        ? ""
-                        : "以下条目因资料不完整而跳过：\n" + string.Join("\n", skipped.Take(12)) +
-                          (skipped.Length > 12 ? "\n另有" + (skipped.Length - 12) + "项。" : "")));
-
-            string Summary() => skipped.Length == 0
-                ? (people == 0 ? "" : "\n人物三视图：" + people + "项") + (designs == 0 ? "" : "\n舞美／服化图：" + designs + "项")
-                : "\n已验证可生成：" + people + "项三视图、" + designs + "项设计图。\n以下" + skipped.Length + "项资料不完整，已跳过且不会调用生图：\n" + string.Join("\n", skipped.Take(10)) + (skipped.Length > 10 ? "\n另有" + (skipped.Length - 10) + "项。" : "");
-
-            async Task Generate(Func<CancellationToken, Task<WriteableBitmap>> create)
-            {
-                try { _pendingResult = await _store.RunPendingGenerationAsync(ct, create); }
-                catch (PendingAssetUploadException ex)
-                {
-                    if (ex.FailureCode == PendingResultFailure.Interrupted) _store.CancelPendingGeneration();
-                    throw new IOException(AiDesignService.Detailed(ex), ex);
-                }
-                var confirmed = ThemedMessageBox.Show(this, "图片已获取。是否确认保存？\n不会生成人物正/侧/背三视图；只保存用于核对的预览图。\n确认保存后将一次生成并保存以下缺失资料：" + Summary(), "AI生成缺失资料", MessageBoxButton.OKCancel, MessageBoxImage.Question, MessageBoxResult.Cancel) == MessageBoxResult.OK;
-                var applied = await _store.ResolvePendingGenerationAsync(confirmed);
-                if (confirmed && !applied) throw new IOException("生成请求已过期，未保存结果。");
-            }
-
-            if (people > 0)
-            {
-                var pairs = new List<(AiDesignPortrait Person, string Original)>();
-                await Generate(cancel => AiDesignService.GeneratePeopleBatch(people, batch.People, AiDesignService.MissingImages, s =>
-            RunOnUi(() => _status.Text = s),
-            (person, bitmap) => pairs.Add((person, System.Text.Json.JsonSerializer.Serialize(person))), cancel));
-            await _store.CommitPendingGenerationAsync(_pendingResult!);
-            for (int i = 0; i < pairs.Count; i++)
-            {
-                var (person, original) = pairs[i];
-                if (!_design.People.Contains(person) || original != System.Text.Json.JsonSerializer.Serialize(person))
-                    throw new IOException("未覆盖在异步生成期间已修改的人物：" + person.Name);
-            }
-            foreach (var (person, _) in pairs) _store.ApplyPendingGeneration(_pendingResult!, person.ImageRef);
-            Save(); AdoptImages();
-            }
-            if (designs > 0)
-            {
-                await Generate(cancel => AiDesignService.GenerateAll(batch.Designs, AiDesignService.MissingImages,
-            s => RunOnUi(() => _status.Text = s), cancel));
-            await _store.CommitPendingGenerationAsync(_pendingResult!);
-            AfterBatch(batch.Designs.ToList());
-            }
-        });
+        return Run(ct => GenerateMissing(actorsOnly, ct));
     }
 
     private AiDesignPortrait? CostumeActor(AiCostumePlan row) =>
@@ -226,6 +170,32 @@ public sealed partial class AiDesignWorkbench : Window
             "使用AI生成Cue表，或点击新增Cue开始整理。选择表格中的一行后，在这里查看和生成设计图。"));
         Grid.SetColumn(editor, 2);
         grid.Children.Add(editor);
+        var empty = editor.Children[0];
+        System.Collections.IList rows = costume ? _design.Costumes : _design.Sets;
+        table.ItemsSource = rows;
+        void Column(string header, string path, double width) => table.Columns.Add(new DataGridTextColumn { Header = header, Binding = new System.Windows.Data.Binding(path) { Mode = System.Windows.Data.BindingMode.TwoWay, UpdateSourceTrigger = System.Windows.Data.UpdateSourceTrigger.PropertyChanged }, Width = new DataGridLength(width, DataGridLengthUnitType.Star), ElementStyle = new Style(typeof(TextBlock)) { Setters = { new Setter(TextBlock.TextWrappingProperty, TextWrapping.Wrap), new Setter(MarginProperty, new Thickness(5)) } }, EditingElementStyle = new Style(typeof(TextBox)) { Setters = { new Setter(TextBox.TextWrappingProperty, TextWrapping.Wrap), new Setter(TextBox.AcceptsReturnProperty, true) } } });
+        void CommitTable() { table.CommitEdit(DataGridEditingUnit.Cell, true); table.CommitEdit(DataGridEditingUnit.Row, true); }
+        void AddButton(string text, Action action) => buttons.Children.Add(AiDialogUi.Button(text, (_, _) => Guard(() => { CommitTable(); action(); }), "SecondaryButton"));
+        AiSetPlan Row() => Selected(table) ?? throw new IOException("请先在表格中选择一行设计Cue。");
+        void MergeCues()
+        {
+            var selected = rows.Cast<AiSetPlan>().Where(table.SelectedItems.Contains).ToArray();
+            if (selected.Length < 2) throw new IOException("请按住 Ctrl 选择至少两行再合并。");
+            AiDesignService.Merge(selected[0], selected.Skip(1), _scenes);
+            foreach (var item in selected.Skip(1)) rows.Remove(item);
+            Save(); Refresh(); BackupDesign();
+        }
+        void SplitCue() { var row = Row(); if (Split(row) is not { } child) return; rows.Insert(rows.IndexOf(row) + 1, child); Save(); Refresh(); BackupDesign(); }
+        void AssociateSelectedScene() { SelectScenes(Row()); Refresh(); }
+        void EditEvents() => SelectEvents(Row());
+        void ExportCueTable() => ExportPlans(rows.Cast<AiSetPlan>().ToArray(), costume);
+        void ShowEditor(object? item)
+        {
+            editor.Children.Clear();
+            if (item is not AiSetPlan row) { editor.Children.Add(empty); return; }
+            _selectedPlans[costume] = row.Id;
+            editor.Children.Add(PlanImage(row, costume, () => { CommitTable(); table.Items.Refresh(); ShowEditor(row); }));
+        }
         Column(costume ? "服装Cue编号" : "场景Cue编号", "Number", .65);
         Column("变化点", "ChangePoint", 1);
         Column("适用场次", "ApplicableScenes", 1);
@@ -266,7 +236,7 @@ public sealed partial class AiDesignWorkbench : Window
                 var portrait = _design.People.FirstOrDefault(x => AiDesignService.PersonName(x.Name) == role);
                 string description = portrait?.Description ?? source?.Description ?? _masterCast.FirstOrDefault(x => AiDesignService.PersonName(x.Name) == role)?.Description ?? "";
                 int index = source == null ? costume.Count : costume.IndexOf(source) + 1;
-                costume.Insert(index, new AiCostumePlan { Number = "C-" + (costume.Count + 1).ToString("00"), Character = characterName, Description = description, Onstage = characterName });
+                costume.Insert(index, new AiCostumePlan { Number = "C-" + (costume.Count + 1).ToString("00"), Name = characterName, Character = characterName, Description = description, Onstage = characterName });
             }
             Refresh(); Save(); BackupDesign();
         });
@@ -294,6 +264,7 @@ public sealed partial class AiDesignWorkbench : Window
         table.SelectionChanged += (_, _) => ShowEditor(table.SelectedItem);
         table.CellEditEnding += (_, _) => BackupDesign();
         ShowEditor(null);
+        table.SelectedItem = rows.Cast<AiSetPlan>().FirstOrDefault(x => x.Id == _selectedPlans.GetValueOrDefault(costume));
         return root;
     }
 
@@ -312,12 +283,6 @@ public sealed partial class AiDesignWorkbench : Window
             person.SelectionChanged += (_, _) =>
             {
                 ((AiCostumePlan)row).Character = person.SelectedItem?.ToString() ?? "";
-                if (AiDesignService.EnglishDesignText(((AiCostumePlan)row).Character))
-                {
-                    row.Description = ((AiCostumePlan)row).Character;
-                    row.Name = ((AiCostumePlan)row).Character;
-                }
-                else row.ImageRef = AiDesignService.CostumeImage(_store.Root, _design, row as AiCostumePlan) ?? "";
                 AdoptImages(); commit();
             };
         }
@@ -329,29 +294,20 @@ public sealed partial class AiDesignWorkbench : Window
         var buttons = new WrapPanel();
         DockPanel.SetDock(buttons, Dock.Bottom);
         panel.Children.Add(buttons);
-        buttons.Children.Add(AiDialogUi.Button("AI生成效果图", async (_, _) => await Run(async ct =>
-        {
-            if (!RequireCostumeReference(row)) return;
-            var bitmap = await Generate(AiDesignService.Prompt(row, AiDesignService.Reference(_design, _store.Root, row)), [.. AiDesignService.WithBase( Backup(row), AiDesignService.Reference(_design, _store.Root, row))], ct);
-            QueueResult(() =>
-            {
-                AiDesignService.ReplaceImage(row, new CueImageAssetStore(_store.Root).AddBitmap(bitmap));
-                AdoptImages();
-                commit();
-                return Task.CompletedTask;
-            });
-        }), "PrimaryButton"));
+        void AddImage(string text, Action action) => buttons.Children.Add(AiDialogUi.Button(text, (_, _) => Guard(action), "SecondaryButton"));
+        void SetImage(string reference) => AiDesignService.ReplaceImage(row, reference);
+        buttons.Children.Add(AiDialogUi.Button("AI生成效果图", async (_, _) => await GenerateRow(row), "PrimaryButton"));
         AddImage("粘贴图片", () =>
         {
-            if (!DesignImageService.TryClipboard(out var path) || path == null) throw new InvalidOperationException();
+            var path = new CueImageAssetStore(_store.Root).AddBitmap(Clipboard.GetImage() ?? throw new IOException("剪贴板没有图片。"));
             SetImage(path); AdoptImages(); commit();
         });
-        AddImage("选择文件", () => { SetImage(DesignImageService.Choose()); AdoptImages(); commit(); });
+        AddImage("选择文件", () => Pick(reference => { SetImage(reference); AdoptImages(); commit(); }));
         AddImage("删除图片", () => { row.ImageRef = ""; AdoptImages(); commit(); });
         AddImage("恢复图片", () => { RestoreImage(row); AdoptImages(); commit(); });
-        AddImage("全屏", () => DesignImageService.Open(row.ImageRef));
-        AddImage("新建画板", () => EditBoard(row, new WriteableBitmap(1200, 800, 96, 96, System.Windows.Media.PixelFormats.Bgra32, null), commit));
-        AddImage("编辑画板", () => EditBoard(row, Image(row.ImageRef) ?? new WriteableBitmap(1200, 800, 96, 96, System.Windows.Media.PixelFormats.Bgra32, null), commit));
+        AddImage("全屏", () => { var full = new Window { Owner = this, WindowState = WindowState.Maximized, Content = new System.Windows.Controls.Image { Source = Image(row.ImageRef) ?? throw new IOException("尚未添加设计图。"), Stretch = System.Windows.Media.Stretch.Uniform } }; AiDialogUi.Theme(full, row.Number + " · 设计图", 1000, 750); full.Show(); });
+        AddImage("新建画板", () => { EditDesignBoard(row, true); AdoptImages(); commit(); });
+        AddImage("编辑画板", () => { EditDesignBoard(row, false); AdoptImages(); commit(); });
         var history = new WrapPanel();
         DockPanel.SetDock(history, Dock.Bottom);
         panel.Children.Add(history);

@@ -43,7 +43,7 @@ public sealed partial class AiDesignWorkbench : Window
         var top = new StackPanel(); DockPanel.SetDock(top, Dock.Top); page.Children.Add(top);
         top.Children.Add(AiDialogUi.Label("全剧角色与演员 · 多视图统一用于后续效果图的人物参考，不按场次筛选。"));
         var tools = new WrapPanel(); top.Children.Add(tools);
-        var all = AiDialogUi.Button("批量生成三视图", (_, _) => _ = PortraitBatchAsync(), "PrimaryButton");
+        var all = AiDialogUi.Button("批量生成三视图", (_, _) => _ = GenerateMissing(true), "PrimaryButton");
         all.IsEnabled = _request == null; tools.Children.Add(all);
         tools.Children.Add(AiDialogUi.Label("同时生成"));
         var parallel = new ComboBox { ItemsSource = new[] { "1 张", "2 张", "3 张" }, SelectedIndex = _portraitConcurrency - 1, Width = 85, Margin = new(4) };
@@ -69,7 +69,7 @@ public sealed partial class AiDesignWorkbench : Window
         portrait.SetValue(FrameworkElement.HeightProperty, 60.0); portrait.SetValue(System.Windows.Controls.Image.StretchProperty, System.Windows.Media.Stretch.Uniform);
         portrait.SetBinding(System.Windows.Controls.Image.SourceProperty, new System.Windows.Data.Binding(nameof(AiDesignPortrait.ImageRef)) { Converter = new ActorImageConverter(this) });
         table.Columns.Add(new DataGridTemplateColumn { Header = "多视图", CellTemplate = new DataTemplate { VisualTree = portrait }, Width = 120, IsReadOnly = true });
-        var detail = new Grid(); Grid.SetColumn(detail, 1); split.Children.Add(detail);
+        var detail = _actorDetail = new Grid(); Grid.SetColumn(detail, 1); split.Children.Add(detail);
         _tableEdits.Add(() => table.CommitEdit());
         table.LoadingRow += (_, e) => { e.Row.ContextMenu = new ContextMenu(); var edit = new MenuItem { Header = "编辑" }; edit.Click += (_, _) => { if (e.Row.Item is AiDesignPortrait person) Show(person); }; var delete = new MenuItem { Header = "删除" }; delete.Click += (_, _) => { if (e.Row.Item is AiDesignPortrait person) DeleteActor(person); }; e.Row.ContextMenu.Items.Add(edit); e.Row.ContextMenu.Items.Add(delete); };
         table.PreviewMouseRightButtonDown += (_, e) => { if (FindAncestor<DataGridRow>((DependencyObject)e.OriginalSource) == null) e.Handled = true; };
