@@ -145,8 +145,7 @@ public static partial class ProductionTaskQueue
         catch (Exception ex) { task.Update(DesignTaskState.Failed, ex.Message); }
         finally
         {
-            task.Cancellation = null;
-            lock (Gate) _running--;
+            lock (Gate) { task.Cancellation = null; _running--; }
             Pump();
         }
     }
