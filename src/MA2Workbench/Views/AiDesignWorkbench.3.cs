@@ -303,7 +303,7 @@ public sealed partial class AiDesignWorkbench : Window
             SetImage(path); AdoptImages(); commit();
         });
         AddImage("选择文件", () => Pick(reference => { SetImage(reference); AdoptImages(); commit(); }));
-        AddImage("删除图片", () => { row.ImageRef = ""; AdoptImages(); commit(); });
+        AddImage("删除图片", () => { SetImage(""); AdoptImages(); commit(); });
         AddImage("恢复图片", () => { RestoreImage(row); AdoptImages(); commit(); });
         AddImage("全屏", () => { var full = new Window { Owner = this, WindowState = WindowState.Maximized, Content = new System.Windows.Controls.Image { Source = Image(row.ImageRef) ?? throw new IOException("尚未添加设计图。"), Stretch = System.Windows.Media.Stretch.Uniform } }; AiDialogUi.Theme(full, row.Number + " · 设计图", 1000, 750); full.Show(); });
         AddImage("新建画板", () => { EditDesignBoard(row, true); AdoptImages(); commit(); });
