@@ -114,6 +114,7 @@ public sealed class ShowControlViewModel : ObservableObject
                 _selectedButton.IsSelected = true;
             }
             OnPropertyChanged();
+            OnPropertyChanged(nameof(SelectedCountText));
             RaiseCommandStates();
         }
     }

@@ -13,7 +13,6 @@ namespace MA2Workbench.ViewModels;
 public sealed class MainViewModel : ObservableObject, IAsyncDisposable
 {
     public const string HomeModule = "工作台", ScriptModule = "剧本分析", CueMonitorModule = "Cue 监控", ShowControlModule = "演出集控", FixtureModule = "灯库中心";
-    private static readonly string[] ScriptPages = ["剧本信息", "人物信息", "总 Cue 表", "舞美设计", "服化设计", "灯光设计"];
     private readonly Ma2TelnetClient _telnet = new();
     private readonly ConnectionSettings _settings = ConnectionSettingsStore.Load();
     private string _password = "";
@@ -67,6 +66,7 @@ public sealed class MainViewModel : ObservableObject, IAsyncDisposable
     public ObservableCollection<RemoteMessage> Messages { get; } = [];
     public ObservableCollection<HomeSlide> Slides { get; } = [];
     public IReadOnlyList<string> Modules { get; } = [HomeModule, ScriptModule, CueMonitorModule, ShowControlModule, FixtureModule];
+    public IReadOnlyList<string> ScriptPages { get; } = ["剧本信息", "人物信息", "总 Cue 表", "舞美设计", "服化设计", "灯光设计"];
     public IEnumerable<string> RecentProjectRoots => _settings.RecentProjectRoots;
 
     public ICommand ConnectCommand { get; }
@@ -220,9 +220,9 @@ public sealed class MainViewModel : ObservableObject, IAsyncDisposable
         catch (Exception ex) { ThemedMessageBox.Show("打包失败：" + ex.Message, "打包整个工程", MessageBoxButton.OK, MessageBoxImage.Warning); }
     }
 
+    // The cue monitor's drafts are confirmed once, by the closing window or by CueMonitor.SwitchProjectRoot.
     public bool ConfirmProjectClose(Window? owner)
     {
-        if (!CueMonitor.ConfirmDiscard(owner)) return false;
         ScriptAnalysis.FlushPendingEdits();
         ShowControl.SaveNow();
         SaveSettings();
