@@ -13,6 +13,7 @@ public class CueTableExcelTests
     {
         using var temp = new TempFolder();
         var path = temp.PathOf("cues.xlsx");
+        File.WriteAllText(path, "an older export the save dialog agreed to replace");
         CueTableExcelExporter.Export(path, new(["编号", "设计说明"], [["1", "雷雨 <夜> & 风"], ["2", " 两行\n说明"]], [25, 55]));
 
         using var zip = ZipFile.OpenRead(path);
