@@ -674,7 +674,9 @@ public sealed class CueMonitorViewModel : ObservableObject, IAsyncDisposable
 		ClearResult();
 		try
 		{
-		await Task.WhenAll(_service.MonitorAsync("", "", async (current, info) =>
+		// The NEXT loop ends with the follow loop, so a failed poll stops following and shows its error.
+		using var nextLoop = CancellationTokenSource.CreateLinkedTokenSource(ct);
+		var follow = _service.MonitorAsync("", "", async (current, info) =>
 		{
 			if (ct.IsCancellationRequested) return;
 			if (info is null)
@@ -692,7 +694,8 @@ public sealed class CueMonitorViewModel : ObservableObject, IAsyncDisposable
 		}, current =>
 		{
 			Ui(() => { if (!ct.IsCancellationRequested) { PollCount++; ShowCurrent(current); } });
-		}, ct, true), NextRefreshLoopAsync(ct));
+		}, ct, true);
+		await Task.WhenAll(follow, follow.ContinueWith(_ => nextLoop.Cancel(), TaskScheduler.Default), NextRefreshLoopAsync(nextLoop.Token));
 		}
 		finally
 		{
