@@ -107,7 +107,9 @@ public sealed class ScriptAnalysisView : UserControl
         tableHead.Children.Add(_columnSettings);
         right.Children.Add(tableHead);
         _cues.SetBinding(ItemsControl.ItemsSourceProperty, new Binding(nameof(ScriptAnalysisViewModel.Cues)));
-        _cues.SetBinding(Selector.SelectedItemProperty, new Binding(nameof(ScriptAnalysisViewModel.SelectedCue)) { Mode = BindingMode.TwoWay });
+        // One way: clearing Cues on a refresh must not write null back and blank the cue editor; a click selects through SelectionChanged.
+        _cues.SetBinding(Selector.SelectedItemProperty, new Binding(nameof(ScriptAnalysisViewModel.SelectedCue)));
+        _cues.SelectionChanged += (_, _) => { if (_vm is not null && _cues.SelectedItem is ScriptCueItem item && !ReferenceEquals(item, _vm.SelectedCue)) _vm.SelectedCue = item; };
         _cues.RowEditEnding += (_, e) =>
         {
             if (e.EditAction != DataGridEditAction.Commit || e.Row.Item is not ScriptCueItem item) return;

@@ -110,6 +110,7 @@ public sealed partial class ScriptAnalysisViewModel
                 foreach (var paragraph in SelectedScript.Paragraphs.Where(x => selectedIds.Contains(x.Id)))
                     paragraph.CueWbid = cue.Wbid;
             }
+            SaveDocument(SelectedScript.Id, SelectedScript.Paragraphs.OrderBy(x => x.Order).ToList());
                 _cueMonitor.CueCore.AttachScript(cue.Wbid, SelectedScript.Id, anchor.Id);
             RefreshAll();
             SelectedCue = Cues.FirstOrDefault(x => x.Record.Wbid == cue.Wbid);
