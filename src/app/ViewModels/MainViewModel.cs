@@ -269,7 +269,8 @@ public sealed class MainViewModel : ObservableObject, IAsyncDisposable
         int from = KnownNetworkDevices.IndexOf(moved), to = KnownNetworkDevices.IndexOf(target);
         if (from < 0 || to < 0 || from == to) return;
         KnownNetworkDevices.Move(from, to);
-        ProjectNetworkDeviceStore.Save(ProjectRoot, KnownNetworkDevices);
+        try { ProjectNetworkDeviceStore.Save(ProjectRoot, KnownNetworkDevices); }
+        catch (IOException ex) { Log("设备顺序未保存：" + ex.Message); }
     }
 
     public void ApplyRemoteContent(RemoteContent content)
