@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Xml;
 using System.Xml.Linq;
@@ -38,7 +39,7 @@ public sealed class FixtureLibraryService : ObservableObject
     {
         var fullPath = Path.GetFullPath(path);
         var bytes = File.ReadAllBytes(fullPath);
-        var root = XDocument.Load(new MemoryStream(bytes)).Root!;
+        var root = XDocument.Load(new MemoryStream(bytes is [0x1F, 0x8B, ..] ? Unpack(bytes) : bytes)).Root!;
         var type = root.Name.LocalName == "MA" ? Children(root, "FixtureType").FirstOrDefault() : null;
         string? major = (string?)root.Attribute("major_vers"), minor = (string?)root.Attribute("minor_vers"), stream = (string?)root.Attribute("stream_vers");
         if (type is null || string.IsNullOrEmpty(major) || string.IsNullOrEmpty(minor))
@@ -60,6 +61,15 @@ public sealed class FixtureLibraryService : ObservableObject
             (string?)type.Attribute("name") ?? "", Text("short_name"), Text("manufacturer"), Text("short_manufacturer"),
             (string?)type.Attribute("mode") ?? "", footprint, Math.Max(1, instances.Count), $"grandMA2 {major}.x",
             xmlVersion, xmlVersion, false, bytes.LongLength, Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant());
+    }
+
+    /// <summary>grandMA2 自带库的 .xmlp 为 gzip 压缩：解压后是以 "MA DATA" 开头的二进制头，其后才是 XML，从第一个 '&lt;' 读起。</summary>
+    private static byte[] Unpack(byte[] packed)
+    {
+        using var output = new MemoryStream();
+        using (var gzip = new GZipStream(new MemoryStream(packed), CompressionMode.Decompress)) gzip.CopyTo(output);
+        var data = output.ToArray();
+        return data[Math.Max(0, Array.IndexOf(data, (byte)'<'))..];
     }
 
     private static int? Number(XElement element, string attribute) => int.TryParse((string?)element.Attribute(attribute), out var n) ? n : null;

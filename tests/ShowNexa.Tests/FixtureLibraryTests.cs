@@ -1,4 +1,6 @@
+using System.IO.Compression;
 using System.Security.Cryptography;
+using System.Text;
 using MA2Workbench.Services;
 
 namespace ShowNexa.Tests;
@@ -44,6 +46,14 @@ public class FixtureLibraryTests
         Assert.Same(info, Assert.Single(library.Files));
         Assert.Null(library.LoadFile(temp.PathOf("missing.xml")));
         Assert.Single(library.Files);
+
+        // grandMA2 自带库的 .xmlp：gzip（"MA DATA" 二进制头 + BOM + 同样的 XML）
+        var packedPath = temp.PathOf("generic@led_bar@mode_2.xmlp");
+        using (var gzip = new GZipStream(File.Create(packedPath), CompressionLevel.Optimal))
+            gzip.Write([.. "MA DATA"u8, 0, 2, 0, 0, 0x1C, 0, 0, 0, .. Encoding.UTF8.GetPreamble(), .. Encoding.UTF8.GetBytes(FixtureType.Trim())]);
+        var packed = library.LoadFile(packedPath)!;
+        var stored = File.ReadAllBytes(packedPath);
+        Assert.Equal(info with { FilePath = packed.FilePath, FileName = packed.FileName, FileType = "XMLP", FileSize = stored.LongLength, Sha256 = Convert.ToHexString(SHA256.HashData(stored)).ToLowerInvariant() }, packed);
     }
 
     [Theory]
