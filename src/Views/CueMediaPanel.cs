@@ -63,7 +63,7 @@ public sealed class CueMediaPanel : UserControl
         _empty.Visibility = _image.Source is null ? Visibility.Visible : Visibility.Collapsed;
     }
 
-    private static BitmapImage? Load(string path)
+    internal static BitmapImage? Load(string path)
     {
         try
         {

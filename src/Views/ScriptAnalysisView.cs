@@ -3,7 +3,10 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Data;
+using System.Windows.Ink;
 using System.Windows.Input;
+using System.Windows.Media;
+using System.Windows.Media.Imaging;
 using MA2Workbench.Models;
 using MA2Workbench.Services;
 using MA2Workbench.ViewModels;
@@ -28,6 +31,8 @@ public sealed class ScriptAnalysisView : UserControl
     private TextBox? _lastEditor;
     private string? _dirtyScriptId;
     private bool _rebuildQueued, _columnsLoading;
+    private readonly Button _undoCue;
+    private Action? _undo;
 
     public ScriptAnalysisView()
     {
@@ -55,6 +60,8 @@ public sealed class ScriptAnalysisView : UserControl
         bar.Children.Add(follow);
         bar.Children.Add(Check("跟随图片", nameof(ScriptAnalysisViewModel.FollowCueImage)));
         bar.Children.Add(Check("总时间线", nameof(ScriptAnalysisViewModel.UseProjectTimeline)));
+        _undoCue = AiDialogUi.Button("撤销划分 / 关联", (_, _) => { var undo = _undo; SetUndo(null); undo?.Invoke(); });
+        bar.Children.Add(_undoCue); SetUndo(null);
 
         var status = BoundText(nameof(ScriptAnalysisViewModel.Status));
         DockPanel.SetDock(status, Dock.Bottom); root.Children.Add(status);
@@ -161,7 +168,7 @@ public sealed class ScriptAnalysisView : UserControl
             _vm.SearchRequested -= Search; _vm.CueColumnsChanged -= ColumnsChanged; _vm.SavePendingEditsRequested -= FlushPendingEdits;
             _vm.Lines.CollectionChanged -= LinesChanged; _vm.DesignSelectionTextProvider = null;
         }
-        _vm = vm;
+        _vm = vm; SetUndo(null);
         if (vm is null) return;
         vm.FocusLineRequested += FocusLine; vm.ScriptChanged += QueueLines; vm.ScriptLayoutChanged += QueueLines;
         vm.SearchRequested += Search; vm.CueColumnsChanged += ColumnsChanged; vm.SavePendingEditsRequested += FlushPendingEdits;
@@ -203,7 +210,7 @@ public sealed class ScriptAnalysisView : UserControl
         box.TextChanged += (_, _) =>
         {
             if (_vm?.SelectedScript is null || paragraph.Text == box.Text) return;
-            paragraph.Text = box.Text;
+            paragraph.Text = box.Text; SetUndo(null);
             _dirtyScriptId = _vm.SelectedScript.Id;
             _vm.QueueParagraphSave(paragraph);
         };
@@ -218,18 +225,12 @@ public sealed class ScriptAnalysisView : UserControl
         var addAt = new MenuItem { Header = "在此段后新建 Cue", CommandParameter = paragraph };
         addAt.SetBinding(MenuItem.CommandProperty, new Binding(nameof(ScriptAnalysisViewModel.AddCueAtCommand)) { Source = _vm });
         menu.Items.Add(addAt);
-        Item("把此段划为新 Cue", () => { _vm!.SelectParagraphFromEditor(paragraph); _ = _vm.CreateCueFromSelectionAsync([paragraph.Id]); });
+        Item("把此段划为新 Cue", () => _ = CueFromParagraphAsync(paragraph, null));
         var existing = new MenuItem { Header = "把此段关联到已有 Cue" };
         menu.Items.Add(existing);
         menu.Opened += (_, _) =>
         {
-            existing.Items.Clear();
-            foreach (var cue in _vm?.UnlinkedCues() ?? Array.Empty<CueCoreRecord>())
-            {
-                var item = new MenuItem { Header = $"{cue.CueNumber} · {(cue.LocalName.Length > 0 ? cue.LocalName : cue.CueName)}" };
-                item.Click += (_, _) => { _vm!.SelectParagraphFromEditor(paragraph); _ = _vm.CreateCueFromSelectionAsync([paragraph.Id], cue.Wbid); };
-                existing.Items.Add(item);
-            }
+            AddUnlinkedCues(existing, cue => _ = CueFromParagraphAsync(paragraph, cue.Wbid));
             existing.IsEnabled = existing.Items.Count > 0;
         };
         foreach (var (header, kind) in new[] { ("插入正文", ScriptParagraphKind.Normal), ("插入台词", ScriptParagraphKind.Dialogue), ("插入舞台说明", ScriptParagraphKind.StageDirection), ("插入场次标题", ScriptParagraphKind.Heading), ("插入备注", ScriptParagraphKind.Note), ("插入分隔线", ScriptParagraphKind.Divider) })
@@ -242,6 +243,31 @@ public sealed class ScriptAnalysisView : UserControl
         });
         box.ContextMenu = menu;
         return box;
+    }
+
+    /// <summary>Makes a new cue of the paragraph, or links it to an existing one, keeping the paragraphs as they were for 撤销.</summary>
+    private async Task CueFromParagraphAsync(ScriptParagraphRecord paragraph, string? existingWbid)
+    {
+        if (_vm is not { SelectedScript: { } script } vm) return;
+        var before = script.Paragraphs.Select(ScriptAnalysisViewModel.CloneParagraph).ToList();
+        vm.SelectParagraphFromEditor(paragraph);
+        await vm.CreateCueFromSelectionAsync([paragraph.Id], existingWbid);
+        var wbid = script.Paragraphs.FirstOrDefault(x => x.Id == paragraph.Id)?.CueWbid ?? "";
+        if (wbid.Length == 0 || before.Any(x => x.CueWbid.Equals(wbid, StringComparison.OrdinalIgnoreCase))) return;
+        SetUndo(existingWbid is null ? () => vm.UndoCreatedCue(script.Id, wbid, before) : () => vm.UndoLinkedCue(script.Id, wbid, before));
+    }
+
+    private void SetUndo(Action? undo) { _undo = undo; _undoCue.IsEnabled = undo is not null; }
+
+    private void AddUnlinkedCues(ItemsControl menu, Action<CueCoreRecord> choose)
+    {
+        menu.Items.Clear();
+        foreach (var cue in _vm?.UnlinkedCues() ?? Array.Empty<CueCoreRecord>())
+        {
+            var item = new MenuItem { Header = $"{cue.CueNumber} · {(cue.LocalName.Length > 0 ? cue.LocalName : cue.CueName)}" };
+            item.Click += (_, _) => choose(cue);
+            menu.Items.Add(item);
+        }
     }
 
     private FrameworkElement CueLine(ScriptLineItem line, CueCoreRecord cue, string[] fields)
@@ -357,6 +383,16 @@ public sealed class ScriptAnalysisView : UserControl
             var paragraph = _vm.SelectedScript?.Paragraphs.FirstOrDefault(x => x.Id == anchor.ParagraphId);
             if (paragraph is not null && _vm.SelectParagraphCommand.CanExecute(paragraph)) _vm.SelectParagraphCommand.Execute(paragraph);
         }));
+        var rebind = AiDialogUi.Button("更换绑定", (sender, _) =>
+        {
+            if (_vm?.SelectedCue is not { } selected) return;
+            var menu = new ContextMenu { PlacementTarget = (UIElement)sender, Placement = PlacementMode.Bottom };
+            AddUnlinkedCues(menu, cue => _vm?.RebindScriptCue(selected.Record.Wbid, cue.Wbid));
+            if (menu.Items.Count == 0) menu.Items.Add(new MenuItem { Header = "此 Sequence 没有未关联剧本的 Cue", IsEnabled = false });
+            menu.IsOpen = true;
+        });
+        rebind.SetBinding(VisibilityProperty, new Binding(nameof(ScriptAnalysisViewModel.CanMonitorScript)) { Converter = new BooleanToVisibilityConverter() });
+        actions.Children.Add(rebind);
         form.Children.Add(actions);
         form.Children.Add(BoundText(nameof(ScriptAnalysisViewModel.AnchorSummary)));
         form.Children.Add(BoundText(nameof(ScriptAnalysisViewModel.Wbid)));
@@ -430,8 +466,10 @@ public sealed class ScriptAnalysisView : UserControl
         var boards = new ListBox { DisplayMemberPath = nameof(CueBoardRecord.Name), MaxHeight = 100 };
         boards.SetBinding(ItemsControl.ItemsSourceProperty, new Binding(nameof(ScriptAnalysisViewModel.CueBoards)));
         boards.SetBinding(Selector.SelectedItemProperty, new Binding(nameof(ScriptAnalysisViewModel.SelectedCueBoard)) { Mode = BindingMode.TwoWay });
+        boards.MouseDoubleClick += (_, _) => OpenBoard();
         panel.Children.Add(boards);
         var boardActions = new WrapPanel();
+        boardActions.Children.Add(AiDialogUi.Button("打开画板", (_, _) => OpenBoard()));
         boardActions.Children.Add(AiDialogUi.Button("新建画板", (_, _) => _vm?.CreateCueBoard(false)));
         boardActions.Children.Add(AiDialogUi.Button("以当前图片建画板", (_, _) => _vm?.CreateCueBoard(true)));
         boardActions.Children.Add(AiDialogUi.Button("删除画板", (_, _) => _vm?.RecycleSelectedCueBoard()));
@@ -440,6 +478,36 @@ public sealed class ScriptAnalysisView : UserControl
         boardActions.Children.Add(AiDialogUi.Button("画板后移", (_, _) => _vm?.MoveSelectedCueBoard(1)));
         panel.Children.Add(boardActions);
         return panel;
+    }
+
+    /// <summary>Draws on the selected board: its background image under an InkCanvas; saving writes the strokes (ISF) and a preview for the cue that owns it.</summary>
+    private void OpenBoard()
+    {
+        if (_vm is not { SelectedCue: { } cue, SelectedCueBoard: { } board } vm) return;
+        var wbid = cue.Record.Wbid;
+        var window = new Window { Owner = Window.GetWindow(this) };
+        AiDialogUi.Theme(window, $"Cue {cue.CueNumber} · {board.Name}", 1000, 720);
+        var panel = new DockPanel { Margin = new Thickness(10) }; window.Content = panel;
+        var tools = new WrapPanel(); DockPanel.SetDock(tools, Dock.Top); panel.Children.Add(tools);
+        var ink = new InkCanvas { Width = 960, Height = 600, Background = ThemePalette.Brush("PreviewBrush") };
+        if (vm.ResolveCueImage(board.BackgroundImageRef) is { } path && CueMediaPanel.Load(path) is { } image) ink.Background = new ImageBrush(image) { Stretch = Stretch.Uniform };
+        if (board.StrokesIsf.Length > 0) ink.Strokes = new StrokeCollection(new MemoryStream(Convert.FromBase64String(board.StrokesIsf)));
+        panel.Children.Add(new ScrollViewer { Content = ink, HorizontalScrollBarVisibility = ScrollBarVisibility.Auto, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
+        tools.Children.Add(AiDialogUi.Button("画笔", (_, _) => ink.EditingMode = InkCanvasEditingMode.Ink));
+        tools.Children.Add(AiDialogUi.Button("橡皮", (_, _) => ink.EditingMode = InkCanvasEditingMode.EraseByStroke));
+        tools.Children.Add(AiDialogUi.Button("清除笔迹", (_, _) => ink.Strokes.Clear()));
+        tools.Children.Add(AiDialogUi.PrimaryButton("保存画板", (_, _) =>
+        {
+            using var isf = new MemoryStream();
+            ink.Strokes.Save(isf);
+            board.StrokesIsf = Convert.ToBase64String(isf.ToArray());
+            var preview = new RenderTargetBitmap((int)ink.ActualWidth, (int)ink.ActualHeight, 96, 96, PixelFormats.Pbgra32);
+            preview.Render(ink); preview.Freeze();
+            vm.SaveCueBoardPreview(wbid, board.Id, preview);
+            vm.SaveCueBoardForCue(wbid, board);
+            window.Close();
+        }));
+        window.ShowDialog();
     }
 
     private static Button CommandButton(string text, string command)

@@ -50,7 +50,7 @@ public sealed partial class ScriptAnalysisViewModel
         RefreshAll();
         Status = "已撤销剧本与已有 Cue 的关联，Cue 本身已保留。";
     }
-    private static ScriptParagraphRecord CloneParagraph(ScriptParagraphRecord item) => new() { Id = item.Id, SectionId = item.SectionId, Order = item.Order, Page = item.Page, Text = item.Text, Rtf = item.Rtf, CueWbid = item.CueWbid, FontSize = item.FontSize, Kind = item.Kind, IsHeading = item.IsHeading };
+    internal static ScriptParagraphRecord CloneParagraph(ScriptParagraphRecord item) => new() { Id = item.Id, SectionId = item.SectionId, Order = item.Order, Page = item.Page, Text = item.Text, Rtf = item.Rtf, CueWbid = item.CueWbid, FontSize = item.FontSize, Kind = item.Kind, IsHeading = item.IsHeading };
 
     private async Task AddCueAsync(IReadOnlyCollection<string>? paragraphIds = null, string? existingWbid = null)
     {
