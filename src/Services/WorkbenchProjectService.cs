@@ -65,7 +65,7 @@ public static class WorkbenchProjectService
             if (manifest is not null && Path.GetDirectoryName(relative) == "" && relative.EndsWith(Extension, StringComparison.OrdinalIgnoreCase)) continue;
             var target = Path.Combine(destination, relative);
             Directory.CreateDirectory(Path.GetDirectoryName(target)!);
-            File.Copy(file, target);
+            using (var source = OpenShared(file)) using (var copy = new FileStream(target, FileMode.CreateNew)) source.CopyTo(copy);
         }
         var id = Guid.NewGuid();
         File.WriteAllText(GetProjectFilePath(destination, name), JsonSerializer.Serialize(new Manifest { Name = name, ProjectId = id }, new JsonSerializerOptions { WriteIndented = true }));
@@ -74,10 +74,21 @@ public static class WorkbenchProjectService
         return destination;
     }
 
-    /// <summary>Packs the whole project folder into one zip archive.</summary>
+    /// <summary>Packs the whole project folder into one zip archive (under a folder named as the project folder).</summary>
     public static void Pack(string root, string archive)
     {
+        root = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+        if (Path.GetFullPath(archive).StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) throw new IOException("不能把工程打包到它自己的文件夹里。");
         if (File.Exists(archive)) File.Delete(archive);
-        ZipFile.CreateFromDirectory(Path.GetFullPath(root), archive, CompressionLevel.Optimal, includeBaseDirectory: true);
+        using var zip = ZipFile.Open(archive, ZipArchiveMode.Create);
+        foreach (var file in Directory.EnumerateFiles(root, "*", SearchOption.AllDirectories))
+        {
+            using var source = OpenShared(file);
+            using var entry = zip.CreateEntry(Path.GetFileName(root) + "/" + Path.GetRelativePath(root, file).Replace('\\', '/'), CompressionLevel.Optimal).Open();
+            source.CopyTo(entry);
+        }
     }
+
+    // A file that another handle still writes (the cue monitor's transcript) is read with write sharing, which Windows requires.
+    private static FileStream OpenShared(string file) => new(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
 }

@@ -148,6 +148,7 @@ public sealed class CueMonitorViewModel : ObservableObject, IAsyncDisposable
 	private bool _cueWriteBusy;
 
 	private bool _editorCollapsed;
+	private GridLength _editorWidth = new(1, GridUnitType.Star);
 	private CueInfo? _editingInfo;
 
 	private CurrentCue? _lastCurrent;
@@ -369,7 +370,12 @@ public sealed class CueMonitorViewModel : ObservableObject, IAsyncDisposable
 		}
 	}
 
-	public GridLength EditorColumnWidth => IsEditorCollapsed ? new GridLength(0) : new GridLength(1, GridUnitType.Star);
+	// Two-way: the column splitter's drag sets it, and the editor comes back at that width after it is hidden.
+	public GridLength EditorColumnWidth
+	{
+		get => IsEditorCollapsed ? new GridLength(0) : _editorWidth;
+		set { if (!IsEditorCollapsed) _editorWidth = value; }
+	}
 
 	public GridLength EditorGapWidth => IsEditorCollapsed ? new GridLength(0) : new GridLength(12);
 

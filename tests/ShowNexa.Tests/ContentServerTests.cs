@@ -41,6 +41,18 @@ public class ContentServerTests
         Assert.Null(await unset.GetAsync());
     }
 
+    [Fact]
+    public async Task AnOpenIsReportedToTheServer()
+    {
+        using var temp = new TempFolder();
+        var (server, address) = Start(temp);
+        using var _ = server;
+
+        await new TelemetryService(address).ReportOpenAsync(new Version(1, 2, 3, 0));
+
+        Assert.Contains(" open 1.2.3.0 from ", File.ReadAllText(temp.PathOf("opens.log")));
+    }
+
     [Theory]
     [InlineData("1.0.0.0", true, true)]
     [InlineData("1.1.0.0", true, false)]

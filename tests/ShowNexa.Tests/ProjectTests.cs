@@ -1,3 +1,4 @@
+using System.Collections.ObjectModel;
 using System.IO.Compression;
 using MA2Workbench.Models;
 using MA2Workbench.Services;
@@ -63,6 +64,25 @@ public class ProjectTests
         using var zip = ZipFile.OpenRead(archive);
         var expected = Directory.EnumerateFiles(root, "*", SearchOption.AllDirectories).Select(f => "演出/" + Path.GetRelativePath(root, f).Replace('\\', '/')).Order();
         Assert.Equal(expected, zip.Entries.Select(x => x.FullName).Order());
+
+        var inside = Path.Combine(root, "Scripts", "演出.zip");
+        Assert.Throws<IOException>(() => WorkbenchProjectService.Pack(root, inside));
+        Assert.False(File.Exists(inside));
+    }
+
+    [Fact]
+    public void KnownDevicesKeepTheirDraggedOrderPerProject()
+    {
+        using var temp = new TempFolder();
+        var root = WorkbenchProjectService.Ensure(temp.PathOf("演出"));
+        var devices = new ObservableCollection<NetworkDeviceItem> { new() { Address = "node-a", Alias = " 主控 ", IsWatched = true }, new() { Address = "node-b" } };
+        devices.Move(1, 0);
+        ProjectNetworkDeviceStore.Save(root, devices);
+
+        var loaded = ProjectNetworkDeviceStore.Load(root);
+        Assert.Equal(["node-b", "node-a"], loaded.Select(x => x.Address));
+        Assert.Equal(("主控", true), (loaded[1].Alias, loaded[1].IsWatched));
+        Assert.Empty(ProjectNetworkDeviceStore.Load(WorkbenchProjectService.Ensure(temp.PathOf("另一个"))));
     }
 
     [Fact]

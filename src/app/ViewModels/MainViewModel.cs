@@ -113,12 +113,13 @@ public sealed class MainViewModel : ObservableObject, IAsyncDisposable
 
     public Task InitializeAsync(string? requestedProjectFile)
     {
-        var promptFile = _settings.CuePromptFile;
+        var (promptFile, lastProject) = (_settings.CuePromptFile, _settings.ProjectRoot);
         var requested = string.IsNullOrWhiteSpace(requestedProjectFile) ? null
             : File.Exists(requestedProjectFile) ? Path.GetDirectoryName(Path.GetFullPath(requestedProjectFile)) : requestedProjectFile;
         if (!new[] { requested, _settings.ProjectRoot }.Any(x => !string.IsNullOrWhiteSpace(x) && Directory.Exists(x) && OpenRoot(x)))
             OpenRoot(NewProjectFolder(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "ShowNexa")));
-        CueMonitor.RestorePromptFile(promptFile); // after the project opens, so its prompts reach that project's Cue Core
+        if (string.Equals(ProjectRoot, lastProject, StringComparison.OrdinalIgnoreCase))
+            CueMonitor.RestorePromptFile(promptFile); // after the project opens, so its prompts reach that project's Cue Core
         return Task.CompletedTask;
     }
 
