@@ -173,20 +173,22 @@ public sealed class ShowControlButtonModel : ObservableObject
         if (IsBusy) return "SENDING…";
         return State switch { ShowControlButtonState.Running => "● RUNNING", ShowControlButtonState.AwaitingStop => "■ WAIT STOP", ShowControlButtonState.Played => "✓ PLAYED", _ => "READY" }; } }
     [JsonIgnore] public string StateColor => State switch { ShowControlButtonState.Running => "#188B5B", ShowControlButtonState.AwaitingStop => "#C39216", ShowControlButtonState.Played => "#A43E4A", _ => "#1469A8" };
-    [JsonIgnore] public string StartCommandsText { get => FormatActions(StartActions); set => StartActions = ParseActions(value); }
-    [JsonIgnore] public string StopCommandsText { get => FormatActions(StopActions); set => StopActions = ParseActions(value); }
+    [JsonIgnore] public string StartCommandsText { get => FormatActions(StartActions); set => StartActions = ParseActions(value, StartActions); }
+    [JsonIgnore] public string StopCommandsText { get => FormatActions(StopActions); set => StopActions = ParseActions(value, StopActions); }
 
     public ShowControlButtonModel Clone() => new() { Name = Name, X = X + 20, Y = Y + 20, Width = Width, Height = Height, FontFamily = FontFamily, FontSize = FontSize, IsBold = IsBold, TextAlignment = TextAlignment, CornerRadius = CornerRadius, ShowStateText = ShowStateText, UseStopCommand = UseStopCommand, RequireConfirmation = RequireConfirmation, StartDurationSeconds = StartDurationSeconds, StopDurationSeconds = StopDurationSeconds, State = ShowControlButtonState.Ready, StartActions = new(StartActions.Select(a => a.Clone())), StopActions = new(StopActions.Select(a => a.Clone())) };
 
     private static string FormatActions(IEnumerable<ShowControlAction> actions) => string.Join(Environment.NewLine, actions.Select(action => action.DelaySeconds > 0 ? action.DelaySeconds.ToString("0.###", CultureInfo.InvariantCulture) + "s | " + action.Command : action.Command));
-    private static ObservableCollection<ShowControlAction> ParseActions(string? value)
+    // A row keeps the device and protocol of the row at its place before the edit; the text holds neither.
+    private static ObservableCollection<ShowControlAction> ParseActions(string? value, ObservableCollection<ShowControlAction> previous)
     => new((value ?? "").Replace("\r", "").Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
-        .Select(line =>
+        .Select((line, index) =>
         {
             Match match = Regex.Match(line, @"^\s*(?<delay>\d+(?:\.\d+)?)\s*s?\s*\|\s*(?<command>.+)$", RegexOptions.IgnoreCase);
+            ShowControlAction? target = index < previous.Count ? previous[index] : null;
             return !match.Success || !double.TryParse(match.Groups["delay"].Value, NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out double delay)
-                ? new ShowControlAction("当前 MA2", "MA2", line.Trim())
-                : new ShowControlAction("当前 MA2", "MA2", match.Groups["command"].Value.Trim(), Math.Clamp(delay, 0, 3600));
+                ? new ShowControlAction(target?.Device ?? "当前 MA2", target?.Protocol ?? "MA2", line.Trim())
+                : new ShowControlAction(target?.Device ?? "当前 MA2", target?.Protocol ?? "MA2", match.Groups["command"].Value.Trim(), Math.Clamp(delay, 0, 3600));
         }).ToList());
 
     private static string FormatTime(double seconds)
@@ -207,6 +209,7 @@ public sealed class ShowControlButtonModel : ObservableObject
     {
         if (sender is not ShowControlAction action) return;
         OnPropertyChanged(StartActions.Contains(action) ? nameof(StartActions) : nameof(StopActions));
+        OnPropertyChanged(StartActions.Contains(action) ? nameof(StartCommandsText) : nameof(StopCommandsText));
     }
     private static void Renumber(IEnumerable<ShowControlAction> actions)
     {

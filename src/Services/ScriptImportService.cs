@@ -88,7 +88,7 @@ public sealed class ScriptImportService
             catch (InvalidDataException) { }
         }
         var body = string.Join('\n', lines).Replace("\0", "").Trim();
-        var paragraphs = body.Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries).Select(x => Regex.Replace(x, @"\s+", " ").Trim()).Where(x => x.Length > 0).Distinct().ToArray();
+        var paragraphs = body.Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries).Select(x => Regex.Replace(x, @"\s+", " ").Trim()).Where(x => x.Length > 0).ToArray();
         var records = paragraphs.Select((line, index) => new ScriptParagraphRecord { Order = index, Text = line, Page = null, IsHeading = ActPattern.IsMatch(line) || ScenePattern.IsMatch(line) }).ToList();
         return new ScriptDocumentRecord { SourceType = ScriptSourceType.PDF, IsScannedPdf = records.Count == 0, Paragraphs = records };
     }

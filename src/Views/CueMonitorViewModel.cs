@@ -1097,7 +1097,7 @@ public sealed class CueMonitorViewModel : ObservableObject, IAsyncDisposable
 		HistoricalPrompt? best = null;
 		foreach (var path in Directory.EnumerateFiles(folder, "*.wbprompts.json", SearchOption.TopDirectoryOnly))
 		{
-			if (string.Equals(Path.GetFullPath(path), Path.GetFullPath(_documentPath), StringComparison.OrdinalIgnoreCase)) continue;
+			if (_documentPath.Length > 0 && string.Equals(Path.GetFullPath(path), Path.GetFullPath(_documentPath), StringComparison.OrdinalIgnoreCase)) continue;
 			try
 			{
 				if (!CuePromptDocument.Load(path).Prompts.TryGetValue(id, out var prompt)) continue;

@@ -115,7 +115,7 @@ public sealed class ScriptAnalysisView : UserControl
         right.Children.Add(tableHead);
         _cues.SetBinding(ItemsControl.ItemsSourceProperty, new Binding(nameof(ScriptAnalysisViewModel.Cues)));
         // One way: clearing Cues on a refresh must not write null back and blank the cue editor; a click selects through SelectionChanged.
-        _cues.SetBinding(Selector.SelectedItemProperty, new Binding(nameof(ScriptAnalysisViewModel.SelectedCue)));
+        _cues.SetBinding(Selector.SelectedItemProperty, new Binding(nameof(ScriptAnalysisViewModel.SelectedCue)) { Mode = BindingMode.OneWay });
         _cues.SelectionChanged += (_, _) => { if (_vm is not null && _cues.SelectedItem is ScriptCueItem item && !ReferenceEquals(item, _vm.SelectedCue)) _vm.SelectedCue = item; };
         _cues.RowEditEnding += (_, e) =>
         {
@@ -502,7 +502,9 @@ public sealed class ScriptAnalysisView : UserControl
             ink.Strokes.Save(isf);
             board.StrokesIsf = Convert.ToBase64String(isf.ToArray());
             var preview = new RenderTargetBitmap((int)ink.ActualWidth, (int)ink.ActualHeight, 96, 96, PixelFormats.Pbgra32);
-            preview.Render(ink); preview.Freeze();
+            var visual = new DrawingVisual();
+            using (var context = visual.RenderOpen()) context.DrawRectangle(new VisualBrush(ink), null, new Rect(0, 0, ink.ActualWidth, ink.ActualHeight));
+            preview.Render(visual); preview.Freeze();
             vm.SaveCueBoardPreview(wbid, board.Id, preview);
             vm.SaveCueBoardForCue(wbid, board);
             window.Close();

@@ -32,9 +32,9 @@ public class ScriptImportTests
     public void PdfTextIsReadAndTextlessPdfIsScanned()
     {
         using var temp = new TempFolder();
-        var text = new ScriptImportService().Import(temp.Pdf("t.pdf", "BT (Act One) Tj ET\nBT [(Hel) -20 (lo)] TJ ET"), temp.Root);
+        var text = new ScriptImportService().Import(temp.Pdf("t.pdf", "BT (Act One) Tj ET\nBT (Yes.) Tj ET\nBT (Yes.) Tj ET\nBT [(Hel) -20 (lo)] TJ ET"), temp.Root);
         Assert.False(text.IsScannedPdf);
-        Assert.Equal(["Act One", "Hello"], text.Paragraphs.Select(x => x.Text));
+        Assert.Equal(["Act One", "Yes.", "Yes.", "Hello"], text.Paragraphs.Select(x => x.Text));
         var scanned = new ScriptImportService().Import(temp.Pdf("s.pdf", "q 100 0 0 100 0 0 cm /Im1 Do Q"), temp.Root);
         Assert.True(scanned.IsScannedPdf);
         Assert.Empty(scanned.Paragraphs);

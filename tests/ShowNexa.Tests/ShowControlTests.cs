@@ -88,6 +88,11 @@ public class ShowControlTests
 
         button.StopCommandsText = "9999s | Go";
         Assert.Equal(3600, Assert.Single(button.StopActions).DelaySeconds);
+
+        button.StopActions[0].Device = "投影";                 // an edited text keeps each row's target
+        button.StopActions[0].Protocol = "OSC";
+        button.StopCommandsText = "Off Sequence 2\nGo Macro 3";
+        Assert.Equal([("投影", "OSC"), ("当前 MA2", "MA2")], button.StopActions.Select(a => (a.Device, a.Protocol)));
     }
 
     [Fact]
@@ -107,7 +112,7 @@ public class ShowControlTests
 
         changed.Clear();
         inserted.Command = "Go Sequence 9";          // an edited row saves the layout (the view model listens to the button)
-        Assert.Equal([nameof(button.StartActions)], changed);
+        Assert.Equal([nameof(button.StartActions), nameof(button.StartCommandsText)], changed);
         changed.Clear();
         removed.Command = "gone";
         Assert.Empty(changed);

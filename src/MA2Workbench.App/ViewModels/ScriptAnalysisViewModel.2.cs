@@ -80,7 +80,8 @@ public sealed class ScriptCueItem : INotifyPropertyChanged
         Notes = source.Notes; DesignNotes = source.DesignNotes; Prompt = source.Prompt;
         foreach (var name in new[]{nameof(CueNumber),nameof(CueName),nameof(ConsoleName),
             nameof(EventSummary),nameof(StoryTime),nameof(Environment),nameof(Characters),
-            nameof(Notes),nameof(Sync),nameof(StatusText),nameof(IndicatorBrush)})
+            nameof(Notes),nameof(Sync),nameof(StatusText),nameof(IndicatorBrush),
+            nameof(Prompt),nameof(DesignNotes),nameof(ConsoleNameManual),nameof(ActScene),nameof(ImageStatus)})
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
     }
     public ScriptAnchorRecord? Anchor { get; }

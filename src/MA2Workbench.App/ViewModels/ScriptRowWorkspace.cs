@@ -38,7 +38,7 @@ public sealed record ScriptLineItem(
     public string Text => Paragraph?.Text ?? "";
     public string CueTitle => Cue is null ? "" :
         string.Join("  |  ", new[] { Cue.CueNumber,
-            string.IsNullOrWhiteSpace(Cue.LocalName) ? Cue.CueName : Cue.LocalName, Cue.CueName,
+            Cue.LocalName, Cue.CueName,
             Cue.StoryTime,Cue.Environment,Cue.Characters,Cue.EventSummary}.Where(value=>!string.IsNullOrWhiteSpace(value)).Select(value=>value.Trim()));
     public string CuePrompt => Cue?.PromptText ?? "";
     public bool IsHeading => Paragraph?.IsHeading ?? false;

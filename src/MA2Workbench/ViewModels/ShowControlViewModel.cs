@@ -450,7 +450,7 @@ public sealed class ShowControlViewModel : ObservableObject
         }
         finally
         {
-            if (_buttonActionRuns.TryGetValue(button.Id, out var activeRun) && ReferenceEquals(activeRun, actionRun))
+            if (!_buttonActionRuns.TryGetValue(button.Id, out var activeRun) || ReferenceEquals(activeRun, actionRun))
             {
                 _buttonActionRuns.Remove(button.Id);
                 button.IsBusy = false;

@@ -245,7 +245,7 @@ public sealed partial class AiDesignWorkbench : Window
             if (Selected(table) is AiCostumePlan costume)
             {
                 string role = AiDesignService.PersonName(costume.Character);
-                if (role.Length > 0 && _design.People.FirstOrDefault(x => AiDesignService.PersonName(x.Name) == role) is { } actor)
+                if (role.Length > 0 && !_design.Costumes.Any(x => x != costume && AiDesignService.PersonName(x.Character) == role) && _design.People.FirstOrDefault(x => AiDesignService.PersonName(x.Name) == role) is { } actor)
                 {
                     _design.People.Remove(actor);
                     _design.DeletedActorRoles.Add(actor.Name);
@@ -311,7 +311,7 @@ public sealed partial class AiDesignWorkbench : Window
         var history = new WrapPanel();
         DockPanel.SetDock(history, Dock.Bottom);
         panel.Children.Add(history);
-        foreach (var reference in row.ImageHistory.Prepend(row.ImageRef).Where(x => x.Length > 0).Distinct().TakeLast(12))
+        foreach (var reference in row.ImageHistory.TakeLast(11).Prepend(row.ImageRef).Where(x => x.Length > 0).Distinct())
         {
             var button = new Button { Content = new System.Windows.Controls.Image { Source = Image(reference), Width = 70, Height = 48, Stretch = System.Windows.Media.Stretch.Uniform }, Margin = new Thickness(2), ToolTip = "选择此设计图" };
             System.Action apply = () =>

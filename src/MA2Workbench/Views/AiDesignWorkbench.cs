@@ -136,7 +136,7 @@ public sealed partial class AiDesignWorkbench : Window
         {
             using var ms = new MemoryStream(); ink.Strokes.Save(ms);
             row.BoardStrokes = Convert.ToBase64String(ms.ToArray()); row.BoardBackground = background;
-            ink.UpdateLayout(); var bitmap = new RenderTargetBitmap(960, 600, 96, 96, PixelFormats.Pbgra32); bitmap.Render(ink); bitmap.Freeze();
+            ink.UpdateLayout(); var bitmap = new RenderTargetBitmap(960, 600, 96, 96, PixelFormats.Pbgra32); var visual = new DrawingVisual(); using (var context = visual.RenderOpen()) context.DrawRectangle(new VisualBrush(ink), null, new Rect(0, 0, 960, 600)); bitmap.Render(visual); bitmap.Freeze();
             AiDesignService.ReplaceImage(row, new CueImageAssetStore(_store.Root).AddBitmap(bitmap)); Save(); window.DialogResult = true;
         }, "SecondaryButton"));
         tools.Children.Add(AiDialogUi.Button("取消", (_, _) => window.Close(), "SecondaryButton"));

@@ -52,7 +52,7 @@ public sealed class AiScriptAnalysisDialog : Window
             }
             catch (OperationCanceledException) { feedback.Text = "分析已取消，项目没有变化。"; }
             catch (Exception failure) { feedback.Text = failure.Message; }
-            finally { _request?.Dispose(); _request = null; AiBackgroundWindows.Update(this, Payload is not null ? "分析完成，等待预览导入" : "等待查看分析回复或错误", false); }
+            finally { if (history.Count > 2 && history[^1].Role == "user") history.RemoveAt(history.Count - 1); _request?.Dispose(); _request = null; AiBackgroundWindows.Update(this, Payload is not null ? "分析完成，等待预览导入" : "等待查看分析回复或错误", false); }
         }, "SecondaryButton");
         controlRow.Children.Add(analyze);
         controlRow.Children.Add(AiDialogUi.Button("取消分析", (_, _) => _request?.Cancel(), "SecondaryButton"));

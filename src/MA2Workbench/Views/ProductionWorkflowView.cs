@@ -241,7 +241,7 @@ public sealed class ProductionWorkflowView : UserControl
         WrapPanel bar = new(); DockPanel.SetDock(bar, System.Windows.Controls.Dock.Top); page.Children.Add(bar);
         var add = AiDialogUi.Button("新增人物", (_, _) => Guard(() =>
         {
-            _store!.Update(x => x.Characters.Add(new() { Name = "新人物" })); Render();
+            _saveEditor?.Invoke(); _store!.Update(x => x.Characters.Add(new() { Name = "新人物" })); Render();
         }), "SecondaryButton"); bar.Children.Add(add);
         bar.Children.Add(AiDialogUi.Button("批量补齐三视图", (_, _) => Guard(() =>
         { _saveEditor?.Invoke(); foreach (var p in _store!.Snapshot().Characters.Where(x => LoadImage(x.PortraitRef) is null)) ProductionTaskQueue.Portrait(_store!, p.Id); _status.Text = "批量三视图已提交后台，每完成一张即保存并显示，缺资料的任务单独标注。"; }), "SecondaryButton"));
@@ -430,7 +430,7 @@ public sealed class ProductionWorkflowView : UserControl
         buttons.Children.Add(AiDialogUi.Button("新增总Cue", (_, _) => AddTimelineCue(), "SecondaryButton"));
         buttons.Children.Add(AiDialogUi.Button("导出Excel", (_, _) => ExportGrid(grid, DisciplineName(discipline) + "设计"), "SecondaryButton"));
         buttons.Children.Add(AiDialogUi.Button("新增变化", (_, _) => Guard(() =>
-        { var cue = ChooseCue(); if (cue is null) return; _selectedChange = _store!.AddChange(cue, discipline).Id; Render(); }), "PrimaryButton"));
+        { _saveEditor?.Invoke(); var cue = ChooseCue(); if (cue is null) return; _selectedChange = _store!.AddChange(cue, discipline).Id; Render(); }), "PrimaryButton"));
         buttons.Children.Add(AiDialogUi.Button("删除变化", (_, _) => Guard(() =>
         {
             if (grid.SelectedItem is not DesignRow row) return;
@@ -601,7 +601,7 @@ public sealed class ProductionWorkflowView : UserControl
         }), "PrimaryButton"));
         buttons.Children.Add(AiDialogUi.Button("选择图片", (_, _) => Guard(() => { Save(); Pick(reference => _store!.Update(doc =>
             doc.Changes.Single(x => x.Id == row.Id).Images.Add(new() { ImageRef = reference, Label = "手动上传" }))); Render(); }), "SecondaryButton"));
-        buttons.Children.Add(AiDialogUi.Button("粘贴图片", (_, _) => Guard(() => {
+        buttons.Children.Add(AiDialogUi.Button("粘贴图片", (_, _) => Guard(() => { Save();
             var image = Clipboard.GetImage() ?? throw new IOException("剪贴板没有图片。"); string reference = new CueImageAssetStore(_store!.Root).AddBitmap(image);
             _store!.Update(doc => doc.Changes.Single(x => x.Id == row.Id).Images.Add(new() { ImageRef = reference, Label = "手动上传" })); Render(); }), "SecondaryButton"));
         buttons.Children.Add(AiDialogUi.Button("添加参考图", (_, _) => Guard(() => { Save(); Pick(reference => _store!.Update(doc => doc.Changes.Single(x => x.Id == row.Id).ReferenceRefs.Add(reference))); Render(); }), "SecondaryButton"));
@@ -609,10 +609,10 @@ public sealed class ProductionWorkflowView : UserControl
         {
             WrapPanel refPanel = new(); panel.Children.Add(refPanel);
             refPanel.Children.Add(AiDialogUi.Label(Path.GetFileName(reference)));
-            refPanel.Children.Add(AiDialogUi.Button("移除参考", (_, _) => Guard(() => { _store!.Update(doc => doc.Changes.Single(x => x.Id == row.Id).ReferenceRefs.Remove(reference)); Render(); }), "SecondaryButton"));
+            refPanel.Children.Add(AiDialogUi.Button("移除参考", (_, _) => Guard(() => { Save(); _store!.Update(doc => doc.Changes.Single(x => x.Id == row.Id).ReferenceRefs.Remove(reference)); Render(); }), "SecondaryButton"));
         }
         if (row.Images.Count == 0) panel.Children.Add(AiDialogUi.EmptyState("尚无效果图", "生成、上传或粘贴图片后，可选择某一版本为当前采用。"));
-        if (row.DeletedImages.Count > 0) buttons.Children.Add(AiDialogUi.Button("恢复最近删除图片", (_, _) => Guard(() => { _store!.Update(doc =>
+        if (row.DeletedImages.Count > 0) buttons.Children.Add(AiDialogUi.Button("恢复最近删除图片", (_, _) => Guard(() => { Save(); _store!.Update(doc =>
         { var target = doc.Changes.Single(x => x.Id == row.Id); var image = target.DeletedImages.Last(); target.DeletedImages.Remove(image); target.Images.Add(image); }); Render(); }), "SecondaryButton"));
         foreach (var version in row.Images.OrderByDescending(x => x.CreatedUtc))
         {
@@ -632,7 +632,7 @@ public sealed class ProductionWorkflowView : UserControl
                     Content = new Image { Source = bitmap, Stretch = System.Windows.Media.Stretch.Uniform } };
                 AiDialogUi.Theme(full, "效果图", 1000, 750); full.Show();
             }, "SecondaryButton"));
-            actions.Children.Add(AiDialogUi.Button("删除此版本", (_, _) => Guard(() => { _store!.Update(doc =>
+            actions.Children.Add(AiDialogUi.Button("删除此版本", (_, _) => Guard(() => { Save(); _store!.Update(doc =>
             {
                 var target = doc.Changes.Single(x => x.Id == row.Id);
                 target.DeletedImages.Add(target.Images.Single(x => x.Id == version.Id));
@@ -663,6 +663,7 @@ public sealed class ProductionWorkflowView : UserControl
     private void AddTimelineCue()
         => Guard(() =>
         {
+            _saveEditor?.Invoke();
             if (Phase().Contains("演出"))
             {
                 Structure(() => _vm!.ScriptAnalysis.AddCueCommand.Execute(null));
@@ -759,6 +760,7 @@ public sealed class ProductionWorkflowView : UserControl
         bar.Children.Add(AiDialogUi.Button("查看／采用结果", (_, _) => Guard(() =>
         {
             if (grid.SelectedItem is not ProductionTask job) return;
+            _saveEditor?.Invoke();
             if (job.TextResult.Length > 0)
             {
                 var discipline = Enum.Parse<DesignDiscipline>(job.ChangeId["analysis:".Length..]);

@@ -140,9 +140,10 @@ public sealed partial class ScriptAnalysisViewModel : Core.ObservableObject
     {
         try
         {
-            _projectRoot = WorkbenchProjectService.Ensure(root);
+            var projectRoot = WorkbenchProjectService.Ensure(root);
             var manifest = WorkbenchProjectService.ReadManifest(root) ?? throw new IOException("项目清单无法读取。");
             _store = ScriptProjectStore.Open(root, manifest.ProjectId);
+            _projectRoot = projectRoot;
             _lastDeletedScript = null;
             var document = _store.Snapshot();
             if (document.Scripts.Any(x => !x.WorkflowStage.HasValue))
