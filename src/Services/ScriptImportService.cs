@@ -43,20 +43,21 @@ public sealed class ScriptImportService
         var xml = XDocument.Load(stream, LoadOptions.PreserveWhitespace);
         XNamespace w = "http://schemas.openxmlformats.org/wordprocessingml/2006/main";
         var paragraphs = new List<ScriptParagraphRecord>();
-        var page = 1;
+        var page = 1; var pageBroken = false;
         foreach (var p in xml.Descendants(w + "p"))
         {
-            var builder = new StringBuilder();
+            var builder = new StringBuilder(); var breaks = 0;
             foreach (var node in p.Descendants())
             {
-                if (node.Name == w + "t") builder.Append(node.Value);
+                if (node.Name == w + "t") { builder.Append(node.Value); pageBroken = false; }
                 else if (node.Name == w + "tab") builder.Append('\t');
-                else if (node.Name == w + "br" || node.Name == w + "cr") builder.Append('\n');
+                else if (node.Name == w + "br" || node.Name == w + "cr") { builder.Append('\n'); if (node.Name == w + "br" && string.Equals(node.Attribute(w + "type")?.Value, "page", StringComparison.OrdinalIgnoreCase)) { breaks++; pageBroken = true; } }
+                else if (node.Name == w + "lastRenderedPageBreak" && !pageBroken) breaks++;
             }
             var text = builder.ToString();
             var style = p.Descendants(w + "pStyle").FirstOrDefault()?.Attribute(w + "val")?.Value ?? "";
             paragraphs.Add(new ScriptParagraphRecord { Order = paragraphs.Count, Text = text, Page = page, IsHeading = style.StartsWith("Heading", StringComparison.OrdinalIgnoreCase) || ActPattern.IsMatch(text) || ScenePattern.IsMatch(text) });
-            page += p.Descendants(w + "lastRenderedPageBreak").Count() + p.Descendants(w + "br").Count(x => string.Equals(x.Attribute(w + "type")?.Value, "page", StringComparison.OrdinalIgnoreCase));
+            page += breaks;
         }
         if (paragraphs.All(x => string.IsNullOrWhiteSpace(x.Text))) throw new IOException("DOCX 中没有可读取的正文段落。");
         return new ScriptDocumentRecord { SourceType = ScriptSourceType.DOCX, Paragraphs = paragraphs };
