@@ -209,9 +209,9 @@ public sealed class CueSyncEngine
                     var reassigned = await _adapter.ReassignWbidAsync(source, group.Key, replacement, backup, ct).ConfigureAwait(false);
 
                     _core.Clone(group.Key, replacement, reassigned);
-                    var index_item_idx = index.FindIndex(item => item.Cue == duplicate.Cue);
-                    if (index_item_idx >= 0)
-                        index[index_item_idx] = duplicate with { Wbid = replacement };
+                    var position = index.FindIndex(item => item.Cue == duplicate.Cue);
+                    if (position >= 0)
+                        index[position] = duplicate with { Wbid = replacement };
 
                     cloned++;
                     messages.Add($"Cue {duplicate.Cue} 是 {keeper.Cue} 的复制项，已改用新 WBID。");
