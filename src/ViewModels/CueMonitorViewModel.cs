@@ -285,7 +285,7 @@ public sealed class CueMonitorViewModel : ObservableObject, IAsyncDisposable
 
 	public string PromptStatus { get => _promptStatus; private set => SetProperty(ref _promptStatus, value); }
 
-	public ICommand WriteTestCommand { get; }
+	public ICommand BindCurrentCueCommand { get; }
 	public ICommand ReadInfoCommand { get; }
 	public ICommand ReadCurrentCommand { get; }
 	public ICommand StartCommand { get; }
@@ -393,7 +393,7 @@ public sealed class CueMonitorViewModel : ObservableObject, IAsyncDisposable
 		_service.CommandSending += OnCommand;
 		_service.Note += OnNote;
 		client.TextReceived += OnRaw;
-		WriteTestCommand = new AsyncRelayCommand(_ => BindAsync(), _ => CanRun || _following);
+		BindCurrentCueCommand = new AsyncRelayCommand(_ => BindAsync(), _ => CanRun || _following);
 		ReadInfoCommand = new AsyncRelayCommand(_ => FollowActionAsync("载入当前 Cue", ReadInfoAsync), _ => CanRun || _following);
 		ReadCurrentCommand = new AsyncRelayCommand(_ => RunAsync("读取当前 Cue", ReadCurrentAsync), _ => CanRun);
 		StartCommand = new RelayCommand(_ => EnsureFollowing(), _ => CanRun && !_cueWriteBusy);
@@ -420,7 +420,7 @@ public sealed class CueMonitorViewModel : ObservableObject, IAsyncDisposable
 		OnPropertyChanged(nameof(CanEditPrompt));
 		if (CanRun && Status.StartsWith("等待连接", StringComparison.Ordinal))
 			Status = "已连接。点击开始跟随，自动读取控台当前执行器和 Cue，无需填写编号。";
-		foreach (var command in new ICommand?[] { WriteTestCommand, ReadInfoCommand, ReadCurrentCommand,
+		foreach (var command in new ICommand?[] { BindCurrentCueCommand, ReadInfoCommand, ReadCurrentCommand,
 			ValidateCueTableCommand })
 			(command as AsyncRelayCommand)?.RaiseCanExecuteChanged();
 		(CreateCoreCueCommand as AsyncRelayCommand)?.RaiseCanExecuteChanged();
