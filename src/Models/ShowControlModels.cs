@@ -245,13 +245,13 @@ public sealed class ShowControlButtonModel : ObservableObject
     }
     private void SetDurationPart(string? text, int part)
     {
-        if (!int.TryParse((text ?? "").Trim(), NumberStyles.None, CultureInfo.InvariantCulture, out int part0))
+        if (!int.TryParse((text ?? "").Trim(), NumberStyles.None, CultureInfo.InvariantCulture, out int value))
         { NotifyDurationPart(part); return; }
         var current = DurationParts();
-        int h = part == 0 ? Math.Clamp(part0, 0, 999) : current.Hours;
-        int m = part == 1 ? Math.Clamp(part0, 0, 59) : current.Minutes;
-        int s = part == 2 ? Math.Clamp(part0, 0, 59) : current.Seconds;
-        int ms = part == 3 ? Math.Clamp(part0, 0, 999) : current.Milliseconds;
+        int h = part == 0 ? Math.Clamp(value, 0, 999) : current.Hours;
+        int m = part == 1 ? Math.Clamp(value, 0, 59) : current.Minutes;
+        int s = part == 2 ? Math.Clamp(value, 0, 59) : current.Seconds;
+        int ms = part == 3 ? Math.Clamp(value, 0, 999) : current.Milliseconds;
         StartDurationSeconds = h * 3600d + m * 60d + s + ms / 1000d;
         NotifyDurationPart(part);
     }
