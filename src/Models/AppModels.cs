@@ -16,11 +16,11 @@ public sealed class ConnectionSettings
     public List<SavedNetworkDevice> SavedNetworkDevices { get; set; } = [];
 }
 
-// ---------- Cue 核心记录（§30.4） ----------
+// ---------- Cue 核心记录 ----------
 
 /// <summary>
 /// 一条效果（cue）的最小跨平台可编辑核心：身份、名称、状态、Prompt / Notes / 引用关系、
-/// 板画摘要、更新时间戳、Lifecycle Status，以及不过滤不重排的原始扩展字段（§30.4.2）。
+/// 板画摘要、更新时间戳、Lifecycle Status，以及不过滤不重排的原始扩展字段。
 /// </summary>
 public sealed class CueCoreRecord
 {
@@ -30,16 +30,16 @@ public sealed class CueCoreRecord
     public string CueName { get; set; } = "";
     public string LocalName { get; set; } = "";
     /// <summary>PC 本地确认的名称（对应旧版 ConsoleNameManual）；MA2 同步可覆盖 CueName，
-    /// 不得清除此标记（§30.5.7）。</summary>
+    /// 不得清除此标记。</summary>
     public bool ConsoleNameManual { get; set; }
     public string Info { get; set; } = "";
     public string PromptText { get; set; } = "";
-    /// <summary>Prompt 的富文本 RTF 源；为真源而非纯投影（§30.17.2）。<c>null</c> 表示无已存 RTF，
+    /// <summary>Prompt 的富文本 RTF 源；为真源而非纯投影。<c>null</c> 表示无已存 RTF，
     /// 载入时按需派生一次。</summary>
     public string? PromptRtf { get; set; }
     public string PromptNext { get; set; } = "";
     public List<string> PromptImageRefs { get; set; } = [];
-    /// <summary>删除图片可作用于预览/画板，但真实文件进入回收站直到保存（§30.7.5）。</summary>
+    /// <summary>删除图片可作用于预览/画板，但真实文件进入回收站直到保存。</summary>
     public List<string> RecycledImageRefs { get; set; } = [];
     public List<CueBoardRecord> CueBoards { get; set; } = [];
     public List<CueBoardRecord> RecycledBoards { get; set; } = [];
@@ -67,7 +67,7 @@ public sealed class CueCoreRecord
     public CueLifecycleStatus LifecycleStatus { get; set; }
     public DateTimeOffset? LastSyncedUtc { get; set; }
     public DateTimeOffset? DeletedUtc { get; set; }
-    /// <summary>未登记的 cue 顶层字段/属性，按序列化时原状写回、不过滤不重排（§30.4.3）。</summary>
+    /// <summary>未登记的 cue 顶层字段/属性，按序列化时原状写回、不过滤不重排。</summary>
     public Dictionary<string, JsonElement> Extensions { get; set; } = new(StringComparer.Ordinal);
 }
 
@@ -93,7 +93,7 @@ public sealed class CueBoardShapeRecord
     public string Text { get; set; } = "";
 }
 
-/// <summary>效果核心文档根：一个项目的 cue 记录字典加 tombstone 序（§30.4.1）。</summary>
+/// <summary>效果核心文档根：一个项目的 cue 记录字典加 tombstone 序。</summary>
 public sealed class CueCoreDocument
 {
     public Guid ProjectId { get; set; }
@@ -102,24 +102,24 @@ public sealed class CueCoreDocument
     [System.Text.Json.Serialization.JsonObjectCreationHandling(System.Text.Json.Serialization.JsonObjectCreationHandling.Populate)]
     public Dictionary<string, CueCoreRecord> Cues { get; set; } = new(StringComparer.OrdinalIgnoreCase);
     public List<string> TombstoneOrder { get; set; } = [];
-    /// <summary>未登记的根级顶层字段/属性，按序列化时原状写回、不过滤不重排（§30.4.3）。</summary>
+    /// <summary>未登记的根级顶层字段/属性，按序列化时原状写回、不过滤不重排。</summary>
     public Dictionary<string, JsonElement> Extensions { get; set; } = new(StringComparer.Ordinal);
 }
 
-// ---------- 设计工作台（§30.6） ----------
+// ---------- 设计工作台 ----------
 
-/// <summary>设计事件：一个 15 字符 AI 设计区条目（AiSceneEvent，§30.6.3/30.6.5）。</summary>
+/// <summary>设计事件：一个 15 字符 AI 设计区条目（AiSceneEvent）。</summary>
 public sealed record AiDesignEvent(string Key, string Name, string Text);
 
-/// <summary>设计场景小节：一个 50 字符 AI 设计区条目（AiSceneSummary，§30.6.3/30.6.5）。</summary>
+/// <summary>设计场景小节：一个 50 字符 AI 设计区条目（AiSceneSummary）。</summary>
 public sealed record AiDesignScene(string Key, string Label, string[] People, string Environment, string Text)
 {
     public AiDesignEvent[] Events { get; init; } = Array.Empty<AiDesignEvent>();
 }
 
-// ---------- 器材库（§30.7.5） ----------
+// ---------- 器材库 ----------
 
-/// <summary>一个可导入的 .xml 器材文件及其解析/版本校准信息（§30.7.5 5.6.2）。</summary>
+/// <summary>一个可导入的 .xml 器材文件及其解析/版本校准信息。</summary>
 public sealed record FixtureLibraryInfo(
     string FilePath,
     string FileName,
