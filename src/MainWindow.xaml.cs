@@ -170,15 +170,15 @@ public partial class MainWindow : Window
                 return;
 
             var info = result.Info;
-            var result2 = ThemedMessageBox.Show(
+            var answer = ThemedMessageBox.Show(
                 $"{info.Title}\n\n当前版本：{current.Major}.{current.Minor}.{Math.Max(0, current.Build)}\n最新版本：{info.LatestVersion}\n\n{info.Notes}" +
                 (result.IsRequired ? "\n\n此版本必须更新后才能继续使用。是否立即打开下载页面？" : "\n\n是否打开下载页面？"),
                 result.IsRequired ? "ShowNexa 必须更新" : "ShowNexa 更新",
                 MessageBoxButton.YesNo,
                 result.IsRequired ? MessageBoxImage.Warning : MessageBoxImage.Information);
 
-            bool openedDownload = result2 == MessageBoxResult.Yes && OpenDownloadPage(info.DownloadUrl);
-            if ((result2 == MessageBoxResult.No || openedDownload) && result.IsRequired)
+            bool openedDownload = answer == MessageBoxResult.Yes && OpenDownloadPage(info.DownloadUrl);
+            if ((answer == MessageBoxResult.No || openedDownload) && result.IsRequired)
                 System.Windows.Application.Current.Shutdown();
         }
         catch
@@ -412,7 +412,7 @@ public partial class MainWindow : Window
 
     private void WorkbenchPanel_OnClick(object sender, RoutedEventArgs e)
     {
-        _viewModel.SelectModuleCommand.Execute("工作台");
+        _viewModel.SelectModuleCommand.Execute(MainViewModel.HomeModule);
         SetModulePanelOpen(false);
     }
 
