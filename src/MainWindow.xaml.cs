@@ -9,7 +9,6 @@ using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Shell;
 using System.Threading.Tasks;
-using MA2Workbench;
 using MA2Workbench.Services;
 using MA2Workbench.ViewModels;
 using MA2Workbench.Views;
@@ -117,7 +116,7 @@ public partial class MainWindow : Window
     
     private void RefreshAiTaskStatus()
     {
-        var managed = MA2Workbench.Views.AiBackgroundWindows.Entries;
+        var managed = AiBackgroundWindows.Entries;
         var attention = managed.Count(x => !x.Running && x.Status.Contains("完成")) + ProductionTaskQueue.Tasks.Count(x => x.State == MA2Workbench.Models.DesignTaskState.NeedsAttention);
         var running = managed.Count(x => x.Running) + ProductionTaskQueue.Tasks.Count(x => x.State is MA2Workbench.Models.DesignTaskState.Running or MA2Workbench.Models.DesignTaskState.Waiting);
         AiTasksButton.Content = attention > 0 ? $"AI任务（{attention}项待查看）" : running > 0 ? $"AI任务（{running}项运行中）" : "AI 任务";
@@ -179,7 +178,7 @@ public partial class MainWindow : Window
 
             bool openedDownload = answer == MessageBoxResult.Yes && OpenDownloadPage(info.DownloadUrl);
             if ((answer == MessageBoxResult.No || openedDownload) && result.IsRequired)
-                System.Windows.Application.Current.Shutdown();
+                Application.Current.Shutdown();
         }
         catch
         {
@@ -301,12 +300,12 @@ public partial class MainWindow : Window
         var menu = new ContextMenu
         {
             PlacementTarget = ProjectMenuButton,
-            Placement = System.Windows.Controls.Primitives.PlacementMode.Bottom,
+            Placement = PlacementMode.Bottom,
             MinWidth = 340,
             MaxWidth = 560
         };
 
-        void Item(string label, System.Windows.Input.ICommand command) => menu.Items.Add(new MenuItem { Header = label, Command = command });
+        void Item(string label, ICommand command) => menu.Items.Add(new MenuItem { Header = label, Command = command });
 
         MenuItem ProjectEntry(string root, string title)
         {
@@ -335,7 +334,7 @@ public partial class MainWindow : Window
         var recent = _viewModel.RecentProjectRoots.Where(x => !string.Equals(x, _viewModel.ProjectRoot, StringComparison.OrdinalIgnoreCase)).ToList();
         foreach (var root in recent)
         {
-            var name = WorkbenchProjectService.ReadManifest(root)?.Name ?? System.IO.Path.GetFileName(root);
+            var name = WorkbenchProjectService.ReadManifest(root)?.Name ?? Path.GetFileName(root);
             var item = ProjectEntry(root, name);
             // キュー監視の起動中は、作業ディレクトリを失わないよう直接のプロジェクト切替を止める。
             item.IsEnabled = !_viewModel.CueMonitor.IsActive;
@@ -555,12 +554,12 @@ public partial class MainWindow : Window
     private static bool HasTextBoxAncestor(DependencyObject? element)
     {
         for (; element is not null; element = System.Windows.Media.VisualTreeHelper.GetParent(element))
-            if (element is System.Windows.Controls.TextBox)
+            if (element is TextBox)
                 return true;
         return false;
     }
 
-    protected override async void OnClosing(System.ComponentModel.CancelEventArgs e)
+    protected override async void OnClosing(CancelEventArgs e)
     {
         if (_isClosing)
         {
