@@ -19,7 +19,7 @@ public static class ThemedMessageBox
     }
 }
 
-/// <summary>The App's theme resources (app/App.xaml).</summary>
+/// <summary>The App's theme resources (App.xaml).</summary>
 public static class ThemePalette
 {
     public static System.Windows.Media.Brush Brush(string key) => (System.Windows.Media.Brush)Application.Current.FindResource(key);
