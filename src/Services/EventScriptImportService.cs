@@ -35,15 +35,15 @@ public static class EventScriptImportService
 {
     public static EventScriptPayload Read(string path)
     {
-        FileInfo? note = new(path);
-        if (note.Length > 20_000_000) throw new IOException("事件剧本文件超过20 MB。");
-        byte[]? source = File.ReadAllBytes(path);
+        FileInfo file = new(path);
+        if (file.Length > 20_000_000) throw new IOException("事件剧本文件超过20 MB。");
+        byte[] source = File.ReadAllBytes(path);
         string text;
         try { text = new UTF8Encoding(false, true).GetString(source).TrimStart('\uFEFF'); }
         catch (DecoderFallbackException) { throw new IOException("文件必须采用UTF-8编码。"); }
         try
         {
-            using JsonDocument? doc = JsonDocument.Parse(text);
+            using JsonDocument doc = JsonDocument.Parse(text);
             JsonElement root = doc.RootElement;
             if (root.ValueKind != JsonValueKind.Object) throw new IOException("根对象：必须是JSON对象。");
             if (Str(root, "format", "根对象") != "ShowNexa Script") throw new IOException("format：必须为ShowNexa Script。");

@@ -43,9 +43,9 @@ public static class ScriptContextService
         var frontMatter = extracted.Length > 0 ? extracted : prior is null ? "" : FrontMatter(prior);
         metadata["source_text"] = JsonSerializer.SerializeToElement(source);
         if (frontMatter.Length > 0) metadata["front_matter"] = JsonSerializer.SerializeToElement(frontMatter);
-        foreach (var (cue, key) in new[] { ("原作", "author"), ("作者", "author"), ("中文文本", "text_note"), ("类型", "genre"), ("结构", "structure") })
+        foreach (var (label, key) in new[] { ("原作", "author"), ("作者", "author"), ("中文文本", "text_note"), ("类型", "genre"), ("结构", "structure") })
         {
-            var match = Regex.Match(frontMatter, @"(?m)^\s*" + cue + @"\s*[:：]\s*([^\r\n]+)");
+            var match = Regex.Match(frontMatter, @"(?m)^\s*" + label + @"\s*[:：]\s*([^\r\n]+)");
             if (match.Success) metadata[key] = JsonSerializer.SerializeToElement(match.Groups[1].Value.Trim());
         }
         var people = Cast(metadata);

@@ -18,8 +18,8 @@ catch(Exception ex){Status=$"保存未完成：{ex.Message}";}finally{IsBusy=fal
 public async Task<bool> SaveCueRowAsync(ScriptCueItem item,bool preserveView=false){if(_cueMonitor.CueCore==null)return false;try{IsBusy=true;var original=_cueMonitor.CueCore.Find(item.Record.Wbid);if(original==null)return false;var number=CueProtocol.Cue(item.CueNumber);if(SelectedScript?.WorkflowStage==ScriptWorkflowStage.Design&&_cueMonitor.CueCore.All(false).Any(record=>(UseProjectTimeline||record.ScriptId==SelectedScript!.Id)&&record.Wbid!=original.Wbid&&record.CueNumber==number))throw new ArgumentException($"设计 Cue 编号 {number} 已存在。");
 if(item.CueName.Length>100||item.CueName.Any(char.IsControl))throw new ArgumentException("ShowNexa Cue 名称不能超过 100 字，也不能包含换行或控制字符。");
 bool localStructure=UseProjectTimeline?string.IsNullOrWhiteSpace(original.SequenceNumber):SelectedScript?.WorkflowStage==ScriptWorkflowStage.Design;
-var sourceConsolePreview=string.IsNullOrWhiteSpace(original.LocalName)?original.CueName:original.LocalName;
-var scriptNameChanged=item.CueName!=sourceConsolePreview;
+var originalCueName=string.IsNullOrWhiteSpace(original.LocalName)?original.CueName:original.LocalName;
+var scriptNameChanged=item.CueName!=originalCueName;
 var consoleName=item.RegenerateConsoleName?ConsoleCueName.Generate(item.CueName):item.ConsoleName!=original.CueName?item.ConsoleName:localStructure&&scriptNameChanged&&!original.ConsoleNameManual?ConsoleCueName.Generate(item.CueName):original.CueName;
 var consoleManual=!item.RegenerateConsoleName&&(item.ConsoleName!=original.CueName||original.ConsoleNameManual);
 consoleName=CueProtocol.CueLabel(consoleName);

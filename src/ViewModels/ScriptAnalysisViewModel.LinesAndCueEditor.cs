@@ -42,13 +42,13 @@ public sealed partial class ScriptAnalysisViewModel : ObservableObject
     public void MoveSelectedCueBoard(int direction)
     {
         if (SelectedCue == null || SelectedCueBoard == null || _cueMonitor.CueCore == null) return;
-        var Cue = SelectedCue.Record;
-        var boards = Cue.CueBoards;
+        var cue = SelectedCue.Record;
+        var boards = cue.CueBoards;
         var idx = boards.FindIndex(b => b.Id == SelectedCueBoard.Id);
         var target = idx + direction;
         if (target < 0 || target >= boards.Count) return;
         var selectedBoardId = SelectedCueBoard.Id;
-        _cueMonitor.CueCore.MoveCueBoard(Cue.Wbid, idx, target);
+        _cueMonitor.CueCore.MoveCueBoard(cue.Wbid, idx, target);
         RefreshSelectedMedia(null);
         RefreshCueBoards(selectedBoardId);
     }
