@@ -24,7 +24,7 @@ public sealed partial class ScriptAnalysisViewModel:ObservableObject
             var bundle = await Task.Run(() => EventScriptImportService.Build(payload));
             if (!ReferenceEquals(store, _store)) throw new IOException("导入期间项目已切换。");
             var script = bundle.Script;
-            // 否决原因：归档源文件名只能由入口决定；供应商和外部 payload 不能参与路径或覆盖导入身份。
+            // 归档源文件名只能由入口决定；供应商和外部 payload 不能参与路径或覆盖导入身份。
             script.SourceFileName = Path.GetFileName(path);
             script.ProjectSourcePath = $"Scripts/Sources/{script.Id}{Path.GetExtension(path).ToLowerInvariant()}";
             Directory.CreateDirectory(Path.Combine(root,"Scripts","Sources"));
@@ -60,7 +60,7 @@ public sealed partial class ScriptAnalysisViewModel:ObservableObject
             var section=new ScriptSectionRecord{Title="正文",Level=1,ParagraphId=paragraph.Id};
             paragraph.SectionId=section.Id;
             var script=new ScriptDocumentRecord{Name=setup.Value.name,SequenceNumber="",WorkflowStage=ScriptWorkflowStage.Design,SourceType=ScriptSourceType.Blank,Paragraphs=[paragraph],Sections=[section]};
-            // 否决原因：空白剧本仍是项目资源，不能只加入内存集合。
+            // 空白剧本仍是项目资源，不能只加入内存集合。
             _store.Update(d=>d.Scripts.Add(script));
             Scripts.Add(script);SelectedScript=script;
             Status="已新建《"+script.Name+"》；可离线完成前期设计，发布时再选择 Sequence。";
@@ -190,7 +190,7 @@ public sealed partial class ScriptAnalysisViewModel:ObservableObject
     public IReadOnlyList<CueRenumberRow> PreviewBatchRenumber(IReadOnlyCollection<string> selectedIds,string start,string step)
     {
         if(_cueMonitor.CueCore==null||SelectedScript==null)throw new InvalidOperationException("请先打开剧本。");
-        // 否决原因：前期设计会直接改本地库；这种情况不需要求用户先连接控台，也不能销毁未发布剧本的预览。
+        // 前期设计会直接改本地库；这种情况不需要求用户先连接控台，也不能销毁未发布剧本的预览。
         if(SelectedScript.WorkflowStage==ScriptWorkflowStage.Performance&&_canWriteConsole?.Invoke()!=true)
             throw new InvalidOperationException(ConsoleWriteUnavailableReason);
         var script=SelectedScript;
@@ -213,20 +213,20 @@ public sealed partial class ScriptAnalysisViewModel:ObservableObject
                 .Where(x=>UseProjectTimeline&&script.WorkflowStage==ScriptWorkflowStage.Design||
                           (script.WorkflowStage==ScriptWorkflowStage.Design?x.ScriptId==script.Id:x.SequenceNumber==script.SequenceNumber)).ToArray();
             var previewIds=preview.Select(x=>x.Wbid).ToArray();
-            // 否决原因：必须证明等量等差输入仍会再生出原预览；静态连续性、ID 存在和对象相等都不能证明再生契约。
+            // 必须证明等量等差输入仍会再生出原预览；静态连续性、ID 存在和对象相等都不能证明再生契约。
             string firstNumber=preview[0].NewNumber,increment=preview.Count<=1?"0":(decimal.Parse(preview[1].NewNumber,System.Globalization.CultureInfo.InvariantCulture)-decimal.Parse(preview[0].NewNumber,System.Globalization.CultureInfo.InvariantCulture)).ToString(System.Globalization.CultureInfo.InvariantCulture);
             if(!CueBatchRenumber.Preview(currentCues,previewIds,firstNumber,increment).SequenceEqual(preview))
                 throw new InvalidOperationException("Cue 数据已变化，请重新预览。");
             if(script.WorkflowStage==ScriptWorkflowStage.Design)
             {
-                // 否决原因：前期设计应和新建、重命名、排序一样只改本地候选库；发布才写控台 Cue。
+                // 前期设计应和新建、重命名、排序一样只改本地候选库；发布才写控台 Cue。
                 if(UseProjectTimeline)
                     _cueMonitor.CueCore.RenumberProductionTimeline(preview.Select(x=>x.Wbid).ToArray(),preview[0].NewNumber,preview.Count<=1?"1":(decimal.Parse(preview[1].NewNumber,System.Globalization.CultureInfo.InvariantCulture)-decimal.Parse(preview[0].NewNumber,System.Globalization.CultureInfo.InvariantCulture)).ToString(System.Globalization.CultureInfo.InvariantCulture));
                 else _cueMonitor.CueCore.BatchRenumberDesignCues(script.Id,preview);
             }
             else
             {
-                // 否决原因：重排控台 Cue 属于控台写入；控台断开时不能执行。
+                // 重排控台 Cue 属于控台写入；控台断开时不能执行。
                 if(_canWriteConsole?.Invoke()!=true)throw new InvalidOperationException(ConsoleWriteUnavailableReason);
                 var orderedForConsole=CueBatchRenumber.OrderForConsole(preview);
                 await _cueMonitor.BatchRenumberScriptCuesAsync(orderedForConsole,CancellationToken.None);
