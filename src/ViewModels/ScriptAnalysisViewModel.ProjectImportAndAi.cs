@@ -190,8 +190,8 @@ public sealed partial class ScriptAnalysisViewModel : Core.ObservableObject
         catch (Exception ex) { Status = "剧本项目载入失败：" + ex.Message; return false; }
     }
 
-    private static Window? ImportOwner => System.Windows.Application.Current?.Windows.OfType<Window>()
-        .FirstOrDefault(x => x.IsActive) ?? System.Windows.Application.Current?.MainWindow;
+    private static Window? ImportOwner => Application.Current?.Windows.OfType<Window>()
+        .FirstOrDefault(x => x.IsActive) ?? Application.Current?.MainWindow;
 
     private async Task ImportScriptAsync()
     {

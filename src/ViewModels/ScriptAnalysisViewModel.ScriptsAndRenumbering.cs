@@ -20,7 +20,7 @@ public sealed partial class ScriptAnalysisViewModel:ObservableObject
             EnsurePersistentProject();
             var store = _store ?? throw new IOException("请先打开项目。");
             var core = _cueMonitor.CueCore ?? throw new IOException("Cue 数据未就绪。");
-            var root = _projectRoot!;
+            var root = _projectRoot;
             var bundle = await Task.Run(() => EventScriptImportService.Build(payload));
             if (!ReferenceEquals(store, _store)) throw new IOException("导入期间项目已切换。");
             var script = bundle.Script;
@@ -73,7 +73,7 @@ public sealed partial class ScriptAnalysisViewModel:ObservableObject
         if(_store==null||SelectedScript==null) return;
         var script=SelectedScript;
         var anchorCount=_store.Snapshot().Anchors.Count(x=>x.ScriptId==script.Id);
-        if(MA2Workbench.Services.ThemedMessageBox.Show($"从当前项目删除剧本《{script.Name}》及其 {anchorCount} 个 Cue 定位？\n"+
+        if(ThemedMessageBox.Show($"从当前项目删除剧本《{script.Name}》及其 {anchorCount} 个 Cue 定位？\n"+
             "只删除本地剧本和 Cue 定位，并解除剧本绑定。\n"+
             "控台 Cue、INFO、图片、画板及原始文件全部保留，不发送控台删除命令。\n"+
             "删除后可点击“撤销删除”恢复。","删除剧本",MessageBoxButton.OKCancel,MessageBoxImage.Warning,MessageBoxResult.Cancel)!=MessageBoxResult.OK) return;
@@ -160,7 +160,7 @@ public sealed partial class ScriptAnalysisViewModel:ObservableObject
         if(SelectedScript is not{WorkflowStage:ScriptWorkflowStage.Design}script||SelectedCue==null||_cueMonitor.CueCore==null) return;
         if(UseProjectTimeline)
         {
-            var project=ProductionWorkflowStore.Open(_projectRoot!);
+            var project=ProductionWorkflowStore.Open(_projectRoot);
             var order=DisplayCueRecords().Select(x=>x.Wbid).ToList();
             int index=order.IndexOf(SelectedCue.Record.Wbid),target=index+direction;
             if(index<0||target<0||target>=order.Count) return;
