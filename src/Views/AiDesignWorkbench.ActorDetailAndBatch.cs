@@ -26,7 +26,7 @@ public sealed partial class AiDesignWorkbench : Window
     private Grid _actorDetail = new();
 
     /// <summary>Shows one actor's three-view preview and its actions (the detail pane of ActorPage).</summary>
-    private void Show(AiDesignPortrait person)
+    private void ShowActorDetail(AiDesignPortrait person)
     {
         Grid detail = _actorDetail;
         void CommitLookEdits() { foreach (Action edit in _tableEdits) edit(); }

@@ -71,10 +71,10 @@ public sealed partial class AiDesignWorkbench : Window
         table.Columns.Add(new DataGridTemplateColumn { Header = "多视图", CellTemplate = new DataTemplate { VisualTree = portrait }, Width = 120, IsReadOnly = true });
         var detail = _actorDetail = new Grid(); Grid.SetColumn(detail, 1); split.Children.Add(detail);
         _tableEdits.Add(() => table.CommitEdit());
-        table.LoadingRow += (_, e) => { e.Row.ContextMenu = new ContextMenu(); var edit = new MenuItem { Header = "编辑" }; edit.Click += (_, _) => { if (e.Row.Item is AiDesignPortrait person) Show(person); }; var delete = new MenuItem { Header = "删除" }; delete.Click += (_, _) => { if (e.Row.Item is AiDesignPortrait person) DeleteActor(person); }; e.Row.ContextMenu.Items.Add(edit); e.Row.ContextMenu.Items.Add(delete); };
+        table.LoadingRow += (_, e) => { e.Row.ContextMenu = new ContextMenu(); var edit = new MenuItem { Header = "编辑" }; edit.Click += (_, _) => { if (e.Row.Item is AiDesignPortrait person) ShowActorDetail(person); }; var delete = new MenuItem { Header = "删除" }; delete.Click += (_, _) => { if (e.Row.Item is AiDesignPortrait person) DeleteActor(person); }; e.Row.ContextMenu.Items.Add(edit); e.Row.ContextMenu.Items.Add(delete); };
         table.PreviewMouseRightButtonDown += (_, e) => { if (FindAncestor<DataGridRow>((DependencyObject)e.OriginalSource) == null) e.Handled = true; };
-        table.CellEditEnding += (_, _) => Dispatcher.BeginInvoke(() => { if (table.SelectedItem is AiDesignPortrait person) Show(person); });
-        table.SelectionChanged += (_, _) => { if (table.SelectedItem is AiDesignPortrait person) { _selectedActorRole = person.Name; Show(person); } };
+        table.CellEditEnding += (_, _) => Dispatcher.BeginInvoke(() => { if (table.SelectedItem is AiDesignPortrait person) ShowActorDetail(person); });
+        table.SelectionChanged += (_, _) => { if (table.SelectedItem is AiDesignPortrait person) { _selectedActorRole = person.Name; ShowActorDetail(person); } };
         table.SelectedItem = _design.People.FirstOrDefault(x => AiDesignService.PersonName(x.Name) == _selectedActorRole) ?? _design.People.FirstOrDefault();
         return page;
     }
