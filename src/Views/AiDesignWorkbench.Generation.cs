@@ -55,14 +55,14 @@ private Task Analyze() => Run(async ct => {
   if (_closed) return; CacheAttempt(response, scope, target); QueueResult(() => { CheckSource(); ShowDraft(response, scope, target); return Task.CompletedTask; });
 });
 private void ShowDraft(string response, AiDesignScene[] scope, AiDesignTarget target) {
-  var global = false;
+  var reviewed = false;
   if (target == AiDesignTarget.Costume) {
     var confirmed = ConfirmCast(response, scope);
     if (confirmed is null) { _status.Text = "已保留AI返回，稍后可重新确认上次初稿，无需再次请求接口。"; return; }
-    (response, scope, global) = confirmed.Value;
+    (response, scope, reviewed) = confirmed.Value;
   }
   AiScriptDesign design;
-  try { design = AiDesignService.Parse(response, _design.ScriptId, scope, target, global, _masterCast.Select(x => x.Name)); } catch (IOException ex) { ThemedMessageBox.Show(this, ex.Message, "AI初稿未通过校验", MessageBoxButton.OK, MessageBoxImage.Information); throw; }
+  try { design = AiDesignService.Parse(response, _design.ScriptId, scope, target, reviewed, _masterCast.Select(x => x.Name)); } catch (IOException ex) { ThemedMessageBox.Show(this, ex.Message, "AI初稿未通过校验", MessageBoxButton.OK, MessageBoxImage.Information); throw; }
   var window = new Window { Owner = this }; AiDialogUi.Theme(window, target == AiDesignTarget.Scenery ? "AI舞美初稿预览" : "AI服化初稿预览", 850, 700);
   var panel = new DockPanel { Margin = new Thickness(16) }; window.Content = panel;
   var bottom = new StackPanel(); DockPanel.SetDock(bottom, Dock.Bottom); panel.Children.Add(bottom);
@@ -74,8 +74,8 @@ private void ShowDraft(string response, AiDesignScene[] scope, AiDesignTarget ta
   panel.Children.Add(new ScrollViewer { Content = AiDialogUi.Label(review), VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
   if (window.ShowDialog() != true) return;
   Directory.CreateDirectory(Path.Combine(_store.Root, "Scripts", "AI", "History")); File.WriteAllText(Path.Combine(_store.Root, "Scripts", "AI", "History", Guid.NewGuid().ToString("N") + ".json"), JsonSerializer.Serialize(_design));
-  var wholeAct = scope.Length == _scenes.Length && scope.Zip(_scenes).All(pair => pair.First.Text == pair.Second.Text);
-  CheckSource(); AiDesignService.Adopt(_design, design, target, wholeAct); Save();
+  var wholeScript = scope.Length == _scenes.Length && scope.Zip(_scenes).All(pair => pair.First.Text == pair.Second.Text);
+  CheckSource(); AiDesignService.Adopt(_design, design, target, wholeScript); Save();
 }
 private async Task<BitmapSource> Generate(string prompt, IEnumerable<string> refs, CancellationToken ct) {
   var settings = AiSettingsStore.Load().Image; using var client = new AiApiClient();

@@ -11,7 +11,7 @@ namespace MA2Workbench.Views;
 
 public sealed partial class AiDesignWorkbench : Window
 {
-    private (string response, AiDesignScene[] scope, bool replace)? ConfirmCast(string response, AiDesignScene[] scope)
+    private (string response, AiDesignScene[] scope, bool reviewed)? ConfirmCast(string response, AiDesignScene[] scope)
     {
         var design = AiCastReconciliation.Read(response);
         var master = _masterCast.Select(x => x.Name);
