@@ -217,14 +217,14 @@ public sealed partial class AiDesignWorkbench : Window
             }
             else
             {
-                var costume = _design.Costumes;
+                var costumes = _design.Costumes;
                 var actors = _design.People.Select(x => x.Name).ToArray();
                 string suggestedRole = _selectedActorRole ?? actors.FirstOrDefault() ?? "";
                 var source = Selected(table) as AiCostumePlan
                     ?? (!string.IsNullOrWhiteSpace(_selectedActorRole)
-                        ? costume.LastOrDefault(x => AiDesignService.PersonName(x.Character) == _selectedActorRole)
+                        ? costumes.LastOrDefault(x => AiDesignService.PersonName(x.Character) == _selectedActorRole)
                         : null)
-                    ?? costume.LastOrDefault();
+                    ?? costumes.LastOrDefault();
                 var role = source == null ? suggestedRole : AiDesignService.PersonName(source.Character);
                 if (role.Length == 0)
                 {
@@ -235,8 +235,8 @@ public sealed partial class AiDesignWorkbench : Window
                 string characterName = actors.FirstOrDefault(x => AiDesignService.PersonName(x) == role) ?? role;
                 var portrait = _design.People.FirstOrDefault(x => AiDesignService.PersonName(x.Name) == role);
                 string description = portrait?.Description ?? source?.Description ?? _masterCast.FirstOrDefault(x => AiDesignService.PersonName(x.Name) == role)?.Description ?? "";
-                int index = source == null ? costume.Count : costume.IndexOf(source) + 1;
-                costume.Insert(index, new AiCostumePlan { Number = "C-" + (costume.Count + 1).ToString("00"), Name = characterName, Character = characterName, Description = description, Onstage = characterName });
+                int index = source == null ? costumes.Count : costumes.IndexOf(source) + 1;
+                costumes.Insert(index, new AiCostumePlan { Number = "C-" + (costumes.Count + 1).ToString("00"), Name = characterName, Character = characterName, Description = description, Onstage = characterName });
             }
             Refresh(); Save(); BackupDesign();
         });
@@ -294,33 +294,32 @@ public sealed partial class AiDesignWorkbench : Window
         var buttons = new WrapPanel();
         DockPanel.SetDock(buttons, Dock.Bottom);
         panel.Children.Add(buttons);
-        void AddImage(string text, Action action) => buttons.Children.Add(AiDialogUi.Button(text, (_, _) => Guard(action), "SecondaryButton"));
+        void AddImageButton(string text, Action action) => buttons.Children.Add(AiDialogUi.Button(text, (_, _) => Guard(action), "SecondaryButton"));
         void SetImage(string reference) => AiDesignService.ReplaceImage(row, reference);
         buttons.Children.Add(AiDialogUi.Button("AI生成效果图", async (_, _) => await GenerateRow(row), "PrimaryButton"));
-        AddImage("粘贴图片", () =>
+        AddImageButton("粘贴图片", () =>
         {
             var path = new CueImageAssetStore(_store.Root).AddBitmap(Clipboard.GetImage() ?? throw new IOException("剪贴板没有图片。"));
             SetImage(path); AdoptImages(); commit();
         });
-        AddImage("选择文件", () => Pick(reference => { SetImage(reference); AdoptImages(); commit(); }));
-        AddImage("删除图片", () => { SetImage(""); AdoptImages(); commit(); });
-        AddImage("恢复图片", () => { RestoreImage(row); AdoptImages(); commit(); });
-        AddImage("全屏", () => { var full = new Window { Owner = this, WindowState = WindowState.Maximized, Content = new System.Windows.Controls.Image { Source = Image(row.ImageRef) ?? throw new IOException("尚未添加设计图。"), Stretch = System.Windows.Media.Stretch.Uniform } }; AiDialogUi.Theme(full, row.Number + " · 设计图", 1000, 750); full.Show(); });
-        AddImage("新建画板", () => { EditDesignBoard(row, true); AdoptImages(); commit(); });
-        AddImage("编辑画板", () => { EditDesignBoard(row, false); AdoptImages(); commit(); });
+        AddImageButton("选择文件", () => Pick(reference => { SetImage(reference); AdoptImages(); commit(); }));
+        AddImageButton("删除图片", () => { SetImage(""); AdoptImages(); commit(); });
+        AddImageButton("恢复图片", () => { RestoreImage(row); AdoptImages(); commit(); });
+        AddImageButton("全屏", () => { var full = new Window { Owner = this, WindowState = WindowState.Maximized, Content = new System.Windows.Controls.Image { Source = Image(row.ImageRef) ?? throw new IOException("尚未添加设计图。"), Stretch = System.Windows.Media.Stretch.Uniform } }; AiDialogUi.Theme(full, row.Number + " · 设计图", 1000, 750); full.Show(); });
+        AddImageButton("新建画板", () => { EditDesignBoard(row, true); AdoptImages(); commit(); });
+        AddImageButton("编辑画板", () => { EditDesignBoard(row, false); AdoptImages(); commit(); });
         var history = new WrapPanel();
         DockPanel.SetDock(history, Dock.Bottom);
         panel.Children.Add(history);
         foreach (var reference in row.ImageHistory.TakeLast(11).Prepend(row.ImageRef).Where(x => x.Length > 0).Distinct())
         {
             var button = new Button { Content = new System.Windows.Controls.Image { Source = Image(reference), Width = 70, Height = 48, Stretch = System.Windows.Media.Stretch.Uniform }, Margin = new Thickness(2), ToolTip = "选择此设计图" };
-            System.Action apply = () =>
+            button.Click += (_, _) =>
             {
                 SetImage(reference);
                 AdoptImages();
                 commit();
             };
-            button.Click += (_, _) => apply();
             history.Children.Add(button);
         }
         panel.Children.Add(frame);
@@ -340,9 +339,8 @@ public sealed partial class AiDesignWorkbench : Window
         AiDialogUi.Theme(dialog, "恢复设计图", 720, 520);
         var stack = new WrapPanel();
         dialog.Content = new ScrollViewer { Content = stack };
-        foreach (var item in row.ImageHistory.AsEnumerable().Reverse())
+        foreach (var previous in row.ImageHistory.AsEnumerable().Reverse())
         {
-            var previous = item;
             var button = new Button { Content = new System.Windows.Controls.Image { Source = Image(previous), Width = 180, Height = 120, Stretch = System.Windows.Media.Stretch.Uniform }, Margin = new Thickness(5) };
             button.Click += (_, _) =>
             {
