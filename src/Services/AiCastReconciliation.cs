@@ -49,12 +49,12 @@ public static class AiCastReconciliation
         var original = scenes.SelectMany(x => x.People).Concat(cast ?? []).Distinct().ToHashSet();
         var allowed = original.Union(added).ToHashSet();
         foreach (var name in Names(input))
-            if (!mapping.TryGetValue(name, out var pair) || pair.Any(x => !allowed.Contains(x))) throw new IOException("人物尚未确认：" + name);
+            if (!mapping.TryGetValue(name, out var roles) || roles.Any(x => !allowed.Contains(x))) throw new IOException("人物尚未确认：" + name);
         var result = new AiScriptDesign();
         foreach (var person in input.People)
         {
-            var pair = mapping[person.Name ?? ""];
-            foreach (var name in pair)
+            var roles = mapping[person.Name ?? ""];
+            foreach (var name in roles)
             {
                 var existing = result.People.FirstOrDefault(x => x.Name == name);
                 if (existing is null) result.People.Add(new AiDesignPortrait { Name = name, Description = person.Description ?? "" });
@@ -104,7 +104,7 @@ public static class AiCastReconciliation
                     result.ReviewNotes.Add("缺少服化，已建立空白待整理行：" + scene.Label + " · " + person);
                 }
             }
-        foreach (var act in mapping.Where(x => x.Value.Length == 0)) result.ReviewNotes.Add("经确认不采用 AI 人物：" + act.Key);
+        foreach (var discarded in mapping.Where(x => x.Value.Length == 0)) result.ReviewNotes.Add("经确认不采用 AI 人物：" + discarded.Key);
         result.ReviewNotes = result.ReviewNotes.Distinct().ToList();
         return (result, updated);
     }
