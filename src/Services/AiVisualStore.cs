@@ -23,7 +23,7 @@ public sealed class AiVisualStore
     }
     public static AiSceneContext Resolve(IReadOnlyList<CueCoreRecord> ordered, string wbid)
     {
-        string act = "", actName = "", scene = "";
+        string sceneKey = "", actName = "", scene = "";
         string[] people = [];
         string? previous = null;
         AiSceneContext? found = null; var cues = new List<string>();
@@ -31,11 +31,11 @@ public sealed class AiVisualStore
         {
             var a = string.IsNullOrWhiteSpace(cue.Act) ? actName : cue.Act;
             var s = string.IsNullOrWhiteSpace(cue.Scene) ? scene : cue.Scene;
-            if (act.Length == 0 || a != actName || s != scene) { if (found != null) break; act = cue.Wbid; previous = null; cues = []; }
+            if (sceneKey.Length == 0 || a != actName || s != scene) { if (found != null) break; sceneKey = cue.Wbid; previous = null; cues = []; }
             actName = a; scene = s; cues.Add(cue.Wbid);
             if (cue.CharacterNames.Count > 0) people = [.. cue.CharacterNames];
             else if (cue.Characters.Length > 0) people = cue.Characters.Split(['、', ',', '，'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
-            if (cue.Wbid == wbid) { var key = act; var label = string.Join("／", new[] { actName, scene }.Where(x => x.Length > 0)); found = new(key, string.IsNullOrEmpty(label) ? "未分幕／未分场" : label, people, previous, cue.ScriptId, cue.Wbid) { Cues = cues }; }
+            if (cue.Wbid == wbid) { var label = string.Join("／", new[] { actName, scene }.Where(x => x.Length > 0)); found = new(sceneKey, string.IsNullOrEmpty(label) ? "未分幕／未分场" : label, people, previous, cue.ScriptId, cue.Wbid) { Cues = cues }; }
             previous = cue.Wbid;
         }
         return found ?? throw new InvalidOperationException("当前 Cue 已不在剧本中。");
