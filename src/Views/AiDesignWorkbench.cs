@@ -64,9 +64,9 @@ public sealed partial class AiDesignWorkbench : Window
             dialog.DialogResult = true;
         }, "SecondaryButton"));
         if (dialog.ShowDialog() != true) return null;
-        var selections = options.Where(x => x.New.IsChecked == true).Select(x => x.Name).ToHashSet();
+        var added = options.Where(x => x.New.IsChecked == true).Select(x => x.Name).ToHashSet();
         var manual = options.ToDictionary(x => x.Name, x => x.Discard.IsChecked == true ? Array.Empty<string>() : x.New.IsChecked == true ? new[] { x.Name } : x.Roles.Where(c => c.IsChecked == true).Select(c => (string)c.Tag!).ToArray());
-        var (confirmed, confirmedScenes) = AiCastReconciliation.Confirm(design, scope, manual, selections, _masterCast.Select(x => x.Name));
+        var (confirmed, confirmedScenes) = AiCastReconciliation.Confirm(design, scope, manual, added, _masterCast.Select(x => x.Name));
         return (System.Text.Json.JsonSerializer.Serialize(confirmed), confirmedScenes, true);
     }
     private readonly Dictionary<bool, string> _selectedPlans = new();
